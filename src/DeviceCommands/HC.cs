@@ -1,0 +1,8 @@
+namespace DeviceCommands {
+	public enum HC {
+		I = -1,
+		Z,
+		AB,
+		BB
+	}
+}

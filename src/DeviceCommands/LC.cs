@@ -1,0 +1,12 @@
+namespace DeviceCommands {
+
+	/// <summary>
+	/// Values run from 0 to 3 in declaration order.
+	/// </summary>
+	public enum LC {
+		I,
+		Z,
+		AB,
+		BB
+	}
+}

@@ -1,0 +1,11 @@
+namespace DeviceCommands {
+
+	public enum SC {
+		I,
+		Z,
+		AB,
+		BB,
+		CB,
+		DB
+	}
+}
