@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using AdbHelper;
+using ZALRELIN.Configuration;
+using ZALRELIN.Device.Android;
 
 namespace ZALRELIN.Device
 {
@@ -14,18 +17,18 @@ namespace ZALRELIN.Device
         /// </summary>
         public static IAsyncTask ExecuteAsync(string connectionId, string command, SyncCompletedHandler eventHandler, object owner)
         {
-            ProcessTask task = CreateCommandTask(command, connectionId, eventHandler, owner);
-            task.PostAsync();
+            AsyncProcessTask task = CreateCommandTask(command, connectionId, eventHandler, owner);
+            task.Start();
 
             return task;
         }
 
-        public static ProcessTask CreateCommandTask(string command, string connectionId, SyncCompletedHandler eventHandler, object owner)
+        public static AsyncProcessTask CreateCommandTask(string command, string connectionId, SyncCompletedHandler eventHandler, object owner)
         {
-            return new AdbProcessTask(connectionId, command, eventHandler, owner);
+            return new ADBProcessTask(connectionId, command, AdbConfiguration.Current.Tools.AdbPath, eventHandler, owner);
         }
 
-        public static string ExecuteCommand(ITaskHost host, string command, string connectionId)
+        public static string ExecuteCommand(IAsyncTaskExecution host, string command, string connectionId)
         {
             return AdbHostHelper.ExecuteCommand(host, command, connectionId, null, null);
         }
@@ -35,14 +38,14 @@ namespace ZALRELIN.Device
         /// the run failed or gave no result. Any error text is appended after a newline, so a null
         /// output with error "e" gives a newline followed by "e".
         /// </summary>
-        public static string ExecuteCommand(ITaskHost host, string command, string connectionId, SyncCompletedHandler eventHandler, object owner)
+        public static string ExecuteCommand(IAsyncTaskExecution host, string command, string connectionId, SyncCompletedHandler eventHandler, object owner)
         {
-            AdbProcessTask task = new AdbProcessTask(connectionId, command, eventHandler, owner);
+            ADBProcessTask task = new ADBProcessTask(connectionId, command, AdbConfiguration.Current.Tools.AdbPath, eventHandler, owner);
 
             bool succeeded;
             if (host != null)
             {
-                succeeded = host.RunChild(task);
+                succeeded = host.ExecuteTask(task);
             }
             else
             {
@@ -51,7 +54,7 @@ namespace ZALRELIN.Device
 
             if (succeeded)
             {
-                TaskResult result = task.GetResult(-1);
+                IAsyncTaskCompletedEventArgs result = task.WaitResult(-1);
 
                 if (result != null)
                 {
@@ -69,21 +72,21 @@ namespace ZALRELIN.Device
             return null;
         }
 
-        public static ProcessTask CreateStatusTask(ITaskHost host, string connectionId, SyncCompletedHandler eventHandler, object owner)
+        public static AsyncProcessTask CreateStatusTask(IAsyncTaskExecution host, string connectionId, SyncCompletedHandler eventHandler, object owner)
         {
-            return CreateCommandTask(StringPool.Get(2599), connectionId, eventHandler, owner);
+            return CreateCommandTask(StringTable.Get(2599), connectionId, eventHandler, owner);
         }
 
-        public static ProcessTask CreateWaitTask(ITaskHost host, string connectionId, SyncCompletedHandler eventHandler, object owner)
+        public static AsyncProcessTask CreateWaitTask(IAsyncTaskExecution host, string connectionId, SyncCompletedHandler eventHandler, object owner)
         {
-            return CreateCommandTask(StringPool.Get(2630), connectionId, eventHandler, owner);
+            return CreateCommandTask(StringTable.Get(2630), connectionId, eventHandler, owner);
         }
     }
 
-    internal class AdbProcessTask : ProcessTask
+    internal class AdbProcessTask : AsyncProcessTask
     {
         public AdbProcessTask(string connectionId, string command, SyncCompletedHandler eventHandler, object owner)
-            : base(CreateStartInfo(connectionId, command), eventHandler, owner)
+            : base(CreateStartInfo(connectionId, command), ExecuteWait.Undefined, eventHandler, owner)
         {
         }
 
@@ -116,7 +119,7 @@ namespace ZALRELIN.Device
         {
             if (!string.IsNullOrEmpty(connectionId))
             {
-                return string.Format(StringPool.Get(3822), connectionId) + command;
+                return string.Format(StringTable.Get(3822), connectionId) + command;
             }
 
             return command;

@@ -1,5 +1,4 @@
 using System;
-using ZALRELIN.Device.Tasks;
 
 namespace ZALRELIN.Device
 {

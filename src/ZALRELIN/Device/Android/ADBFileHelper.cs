@@ -1,9 +1,6 @@
 using System;
 using System.Net.Sockets;
 using Utility;
-using StreamHelper;
-using DeviceInfo;
-using ZALRELIN.Tasks;
 
 namespace ZALRELIN.Device.Android
 {

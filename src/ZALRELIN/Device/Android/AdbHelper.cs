@@ -10,7 +10,6 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using ZALRELIN.Common;
 using ZALRELIN.Configuration;
-using ZALRELIN.Device.Device.Android;
 
 namespace ZALRELIN.Device.Android
 {
@@ -39,7 +38,7 @@ namespace ZALRELIN.Device.Android
 
 		public static AsyncTask GetExecuteTask(string cmd, string deviceSn, SyncCompletedHandler completed, object userState)
 		{
-			AndroidToolTask task = new AndroidToolTask(deviceSn, cmd, completed, userState);
+			ADBProcessTask task = new ADBProcessTask(deviceSn, cmd, AdbConfiguration.Current.Tools.AdbPath, completed, userState);
 			return task;
 		}
 
@@ -62,7 +61,7 @@ namespace ZALRELIN.Device.Android
 		private static bool Execute(IAsyncTaskExecution parentTask, string cmd, string deviceSn, SyncCompletedHandler completed, object userState, int milliseconds, out string resultStr)
 		{
 			resultStr = string.Empty;
-			AndroidToolTask innerTask = new AndroidToolTask(deviceSn, cmd, completed, userState);
+			ADBProcessTask innerTask = new ADBProcessTask(deviceSn, cmd, AdbConfiguration.Current.Tools.AdbPath, completed, userState);
 			bool ok;
 			if (parentTask != null)
 			{
@@ -236,7 +235,7 @@ namespace ZALRELIN.Device.Android
 				return false;
 			}
 			string strMessage;
-			string cmd = string.Format(@"pm list packages {0}", packagename);
+			string cmd = string.Format(@"shell pm list packages {0}", packagename);
 			bool ok = Execute(parentTask, cmd, deviceSn, out strMessage);
 			if (ok)
 			{
@@ -596,10 +595,10 @@ namespace ZALRELIN.Device.Android
 						{
 							return false;
 						}
-						// The list was lowered, so this exact match only hits when the serial has
-						// no upper-case letters. A hit means the pair is already forwarded, and it
-						// is forwarded again on the same port to reuse it.
-						if (line == string.Format(NumberFormatInfo.InvariantInfo, "{0} tcp:{1} tcp:{2}", new object[] { deviceSN, localPort, remotePort }))
+						// The list was lowered, so the line it is compared with is lowered too. A
+						// hit means the pair is already forwarded, and it is forwarded again on the
+						// same port to reuse it.
+						if (line == string.Format(NumberFormatInfo.InvariantInfo, "{0} tcp:{1} tcp:{2}", new object[] { deviceSN, localPort, remotePort }).ToLower())
 						{
 							if (Forward(parentTask, localPort, remotePort, deviceSN))
 							{

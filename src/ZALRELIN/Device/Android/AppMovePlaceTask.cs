@@ -64,10 +64,9 @@ namespace ZALRELIN.Device.Android
                         // AdbDeviceOfflineException.
                         throw new AdbDeviceOfflineException();
                     }
-                    else if (output.Contains("failed"))
+                    else if (!output.Contains("failed"))
                     {
-                        // Note that the output must contain "failed" for this method to return
-                        // true.
+                        // A move succeeds only when pm reports no failure.
                         success = true;
                     }
 
