@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using StandIn;
 using Xunit;
@@ -65,11 +68,78 @@ namespace ZALRELIN.Tests
             }
         }
 
+        /// <summary>
+        /// Installs an empty package file named after the package, as a test's own setup.
+        /// </summary>
+        public void InstallPackage(string package)
+        {
+            string path = Path.Combine(Path.GetTempPath(), package + ".apk");
+            File.WriteAllBytes(path, new byte[] { 1 });
+            Adb("-s " + this.Serial + " install " + path);
+            File.Delete(path);
+        }
+
+        /// <summary>
+        /// Connects adb to a listener that never answers, so adb lists it as offline, and runs
+        /// the check; then disconnects it.
+        /// </summary>
+        public void WithOfflineDevice(Action<string> check)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            List<TcpClient> held = new List<TcpClient>();
+            listener.BeginAcceptTcpClient(Hold, null);
+            void Hold(IAsyncResult result)
+            {
+                try
+                {
+                    held.Add(listener.EndAcceptTcpClient(result));
+                    listener.BeginAcceptTcpClient(Hold, null);
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            }
+            string serial = "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+            // adb connect waits for an answer that never comes; the device is listed meanwhile.
+            Process.Start(new ProcessStartInfo("adb", "connect " + serial) { RedirectStandardOutput = true });
+            try
+            {
+                for (int i = 0; i < 100 && !Adb("devices").Contains(serial + "\toffline"); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                check(serial);
+            }
+            finally
+            {
+                Adb("disconnect " + serial);
+                listener.Stop();
+                held.ForEach(c => c.Close());
+            }
+        }
+
         public void Dispose()
         {
             Adb("disconnect " + this.Serial);
             this.Device.Dispose();
             Directory.Delete(this.Folder, true);
+        }
+    }
+
+    /// <summary>
+    /// A parent task for the jobs that take one.
+    /// </summary>
+    public sealed class ParentTask : ZALRELIN.Device.AsyncTask
+    {
+        public ParentTask()
+            : base(null, null)
+        {
+        }
+
+        protected override bool OnWork(object userState)
+        {
+            return true;
         }
     }
 
