@@ -207,10 +207,17 @@ namespace ZALRELIN.Device
                 this.IsSuccess = success;
                 this.completion = new CompletedEventArgs(this.Result, this.ErrorText, success, this.userState);
             }
-            this.doneEvent.Set();
-            if (this.completed != null)
+            try
             {
-                this.completed(this, this.completion);
+                if (this.completed != null)
+                {
+                    this.completed(this, this.completion);
+                }
+            }
+            finally
+            {
+                // Set after the handler, so that a waiter sees what the handler did.
+                this.doneEvent.Set();
             }
         }
 
