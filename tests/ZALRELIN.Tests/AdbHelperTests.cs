@@ -222,15 +222,16 @@ namespace ZALRELIN.Tests
         }
 
         [Fact]
-        public void GetStatusWindowTaskRunsUntilCancelledThroughItsParent()
+        public void WaitForDeviceKeepsRunningUntilItsParentIsCancelled()
         {
-            AsyncTask task = AdbHelper.GetStatusWindowTask(null, this.fixture.Serial, null, null);
+            AsyncTask task = AdbHelper.GetWaitForDevice(null, "127.0.0.1:1", null, null);
             ParentTask parent = new ParentTask();
 
             Assert.False(parent.WaitTaskDone(task, 1000));
+            Assert.Null(task.WaitResult(0));
             parent.Cancel();
 
-            IAsyncTaskCompletedEventArgs e = task.WaitResult(10000);
+            IAsyncTaskCompletedEventArgs e = task.WaitResult(5000);
             Assert.NotNull(e);
             Assert.False(e.IsSuccessCompleted);
         }
