@@ -73,5 +73,16 @@ namespace ZALRELIN.Tests
             Assert.False(Complete(ADBFileHelper.PullFile(this.fixture.Serial, "/sdcard/absent.bin", new FileStorage(stored), false, null, null)));
             Assert.False(File.Exists(stored));
         }
+
+        [Fact]
+        public void DeleteFileRemovesTheRemoteFile()
+        {
+            File.WriteAllBytes(this.OnDevice("/sdcard/delete.bin"), this.content);
+            string local = Path.Combine(this.folder, "delete.bin");
+
+            Assert.True(Complete(ADBFileHelper.DeleteFile(this.fixture.Serial, local, "/sdcard/delete.bin", false, null, null)));
+            Assert.False(File.Exists(this.OnDevice("/sdcard/delete.bin")));
+            Assert.False(File.Exists(local));
+        }
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ZALRELIN.Tests
@@ -123,6 +125,21 @@ namespace ZALRELIN.Tests
         }
 
         [Fact]
+        public void StartUpStopsACommandThatOutlivesItsTimeout()
+        {
+            // wait-for-device waits for ever for a serial that adb does not list.
+            Assert.Equal(StartUpResult.Error, AdbHelper.StartUp("wait-for-device", "127.0.0.1:2", null));
+
+            // /proc separates a command line's arguments with NUL.
+            string command = "127.0.0.1:2\0wait-for-device";
+            for (int i = 0; i < 50 && DeviceFixture.AdbRunsWith(command); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.False(DeviceFixture.AdbRunsWith(command));
+        }
+
+        [Fact]
         public void MoreThanOneDeviceWithoutASerialNeedsAuth()
         {
             string second = "LOCALHOST:" + this.fixture.Device.AdbPort;
@@ -168,6 +185,16 @@ namespace ZALRELIN.Tests
         }
 
         [Fact]
+        public void ForwardToADeviceThatIsNotThereGivesUp()
+        {
+            int port = 0;
+            Task<bool> forward = Task.Run(() => AdbHelper.Forward(null, ref port, 5000, "127.0.0.1:1"));
+
+            Assert.True(forward.Wait(30000));
+            Assert.False(forward.Result);
+        }
+
+        [Fact]
         public void ForwardReusesThePortOfASerialWithCapitals()
         {
             string serial = "LOCALHOST:" + this.fixture.Device.AdbPort;
@@ -197,6 +224,16 @@ namespace ZALRELIN.Tests
                 this.fixture.Connect();
 
                 Assert.True(AdbHelper.RestartADB(null));
+                Assert.DoesNotContain(this.fixture.Serial, DeviceFixture.Adb("devices"));
+                this.fixture.Connect();
+
+                Assert.True(AdbHelper.RetryAuth(null, this.fixture.Serial));
+                Assert.DoesNotContain(this.fixture.Serial, DeviceFixture.Adb("devices"));
+                this.fixture.Connect();
+
+                AsyncTask retry = AdbHelper.GetRetryAuthTask(this.fixture.Serial, null, null);
+                retry.Start();
+                Assert.True(retry.WaitResult(-1).IsSuccessCompleted);
                 Assert.DoesNotContain(this.fixture.Serial, DeviceFixture.Adb("devices"));
                 this.fixture.Connect();
 

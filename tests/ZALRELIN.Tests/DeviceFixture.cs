@@ -69,6 +69,30 @@ namespace ZALRELIN.Tests
         }
 
         /// <summary>
+        /// Whether a process runs whose command line holds the argument (read from /proc).
+        /// </summary>
+        public static bool AdbRunsWith(string argument)
+        {
+            foreach (string process in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    if (File.ReadAllText(Path.Combine(process, "cmdline")).Contains(argument))
+                    {
+                        return true;
+                    }
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
         /// Installs an empty package file named after the package, as a test's own setup.
         /// </summary>
         public void InstallPackage(string package)

@@ -52,6 +52,17 @@ namespace ZALRELIN.Tests
         }
 
         [Fact]
+        public void FastbootWaitForDeviceCompletesOnceTheDeviceIsThere()
+        {
+            AsyncProcessTask task = FastbootHelper.GetWaitForDevice(null, this.fixture.FastbootSerial, null, null);
+            task.Start();
+
+            IAsyncTaskCompletedEventArgs e = task.WaitResult(20000);
+
+            Assert.True(e != null && e.IsSuccessCompleted);
+        }
+
+        [Fact]
         public void ADBProcessTaskExecuteWithAnExplicitAdbPath()
         {
             Assert.Equal("StandIn", ADBProcessTask.Execute(null, "shell getprop ro.product.model", this.fixture.Serial, "/usr/bin/adb", null, null).Trim());

@@ -1,11 +1,12 @@
 using System;
 using System.Net.Sockets;
 using Utility;
+using ZALRELIN.Configuration;
 
 namespace ZALRELIN.Device.Android
 {
     /// <summary>
-    /// Every method here only builds a transfer object for the given device serial number and
+    /// Every method here only builds a task for the given device serial number and
     /// returns it.
     /// </summary>
     public static class ADBFileHelper
@@ -53,8 +54,8 @@ namespace ZALRELIN.Device.Android
         //     执行删除远程文件的异步操作
         public static AsyncTask DeleteFile(string deviceSn, string locaPath, string remotePath, bool copy_attrs, SyncCompletedHandler completed, Object userState)
         {
-            ADBFilePullTransfer transfer = new ADBFilePullTransfer(deviceSn, locaPath, remotePath, copy_attrs, completed, userState);
-            return transfer;
+            ADBProcessTask task = new ADBProcessTask(deviceSn, "shell rm " + TempFiles.Quote(remotePath), AdbConfiguration.Current.Tools.AdbPath, completed, userState);
+            return task;
         }
     }
 }

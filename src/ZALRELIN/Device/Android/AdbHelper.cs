@@ -104,8 +104,9 @@ namespace ZALRELIN.Device.Android
 				}
 			}
 			// Only a timed run that did not finish is cancelled, so it cannot keep running after
-			// the caller has given up.
-			if (!ok && milliseconds > 0)
+			// the caller has given up. Without a parent, Start only tells that the run began, so
+			// a missing result is what shows it did not finish.
+			if ((!ok || e == null) && milliseconds > 0)
 			{
 				innerTask.Cancel();
 			}
@@ -398,13 +399,15 @@ namespace ZALRELIN.Device.Android
 
 		public static AsyncTask GetRetryAuthTask(string deviceSN, SyncCompletedHandler completed, object userState)
 		{
-			return GetExecuteTask("adb kill-server adb devices", deviceSN, completed, userState);
+			KillADBServer(null);
+			return GetExecuteTask("devices", deviceSN, completed, userState);
 		}
 
 		public static bool RetryAuth(IAsyncTaskExecution parentTask, string deviceSN)
 		{
 			string msg;
-			return Execute(parentTask, "adb kill-server adb devices", deviceSN, out msg);
+			KillADBServer(parentTask);
+			return Execute(parentTask, "devices", deviceSN, out msg);
 		}
 
 		/// <summary>
@@ -643,8 +646,9 @@ namespace ZALRELIN.Device.Android
 				if (!value)
 				{
 					// Last resort: scan upward from the requested port for one not seen among
-					// active TCP/UDP listeners or TCP connections. The loop ends on success or
-					// cancel; FirstFreePort throws once no port below 65535 is free.
+					// active TCP/UDP listeners or TCP connections. The loop ends on success, on
+					// cancel, or once the device is no longer listed as a device, since then no
+					// port would do; FirstFreePort throws once no port below 65535 is free.
 					port = localPort;
 					while (true)
 					{
@@ -653,6 +657,10 @@ namespace ZALRELIN.Device.Android
 						if (value)
 						{
 							localPort = port;
+						}
+						else if (GetDeviceState(parentTask, deviceSN) != AndroidDeviceStatus.Device)
+						{
+							break;
 						}
 						else
 						{
@@ -800,6 +808,10 @@ namespace ZALRELIN.Device.Android
 				catch (Exception ex)
 				{
 					Trace.WriteLine(string.Format("尝试kill进程失败:{0};", processName) + ex.Message);
+				}
+				finally
+				{
+					p.Dispose();
 				}
 			}
 		}

@@ -96,7 +96,7 @@ namespace ZALRELIN.Device.Android
                         }
                         else if (output.Contains("pkg: "))
                         {
-                            output = W.AndroidAppInstallFailedNoMemory;
+                            this.ErrorText = W.AndroidAppInstallFailedNoMemory;
                             return false;
                         }
                         else if (output.Contains("failure"))

@@ -74,8 +74,9 @@ namespace ZALRELIN.Device.Android
         public static AsyncProcessTask GetWaitForDevice(IAsyncTaskExecution parentTask, string deviceSN,
                                                         SyncCompletedHandler completed, object userState)
         {
-            // parentTask is not used; the task is only built, not run.
-            return GetExecuteTask("wait-for-devices", deviceSN, completed, userState);
+            // parentTask is not used; the task is only built, not run. fastboot has no wait
+            // command: any command waits until the device is there, and getvar changes nothing.
+            return GetExecuteTask("getvar product", deviceSN, completed, userState);
         }
 
         public static AsyncProcessTask GetStatusWindowTask(IAsyncTaskExecution parentTask, string deviceSN,
