@@ -162,7 +162,8 @@ namespace ZALRELIN.Device
                     kind = CommandKind.Simple;
                     readAllOutput = true;
                     // A second word starting with '-' selects an option form. Otherwise words[1]
-                    // and words[2] fill the format as two plain arguments.
+                    // and words[2] fill the format as two plain arguments. A form without the
+                    // words it needs is reported as the default case reports it, and nothing runs.
                     if (words.Length > 1 && words[1][0] == '-')
                     {
                         string option = words[1].ToLower();
@@ -171,7 +172,7 @@ namespace ZALRELIN.Device
                         {
                             adbCommand = FormatDeviceCommand(StringPool.Get(5925));
                         }
-                        else if (option == StringPool.Get(5860))
+                        else if (option == StringPool.Get(5860) && words.Length > 2)
                         {
                             adbCommand = string.Format(StringPool.Get(5950), FormatDeviceCommand(StringPool.Get(5965)), words[2]);
                         }
@@ -179,17 +180,27 @@ namespace ZALRELIN.Device
                         {
                             adbCommand = FormatDeviceCommand(StringPool.Get(5988));
                         }
-                        else if (option == StringPool.Get(5902))
+                        else if (option == StringPool.Get(5902) && words.Length > 2)
                         {
                             adbCommand = string.Format(StringPool.Get(6019), FormatDeviceCommand(StringPool.Get(6042)), words[1], words[2]);
                         }
                     }
-                    else
+                    else if (words.Length > 2)
                     {
                         adbCommand = string.Format(StringPool.Get(6019), FormatDeviceCommand(StringPool.Get(5426)), words[1], words[2]);
                     }
+                    if (adbCommand.Length == 0)
+                    {
+                        kind = CommandKind.None;
+                        goto default;
+                    }
                     break;
                 case 10:
+                    // Without words[1] the line is reported as the default case reports it.
+                    if (words.Length < 2)
+                    {
+                        goto default;
+                    }
                     readAllOutput = true;
                     kind = CommandKind.Streaming;
                     // Builds the mapped text followed by words[1], then the remaining words.
