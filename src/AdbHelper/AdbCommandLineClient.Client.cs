@@ -139,10 +139,11 @@ namespace AdbHelper
                 }
             }
 
-            if ((!result) && timeout > 0)
+            if ((!result || error == null) && timeout > 0)
             {
                 // Cancels only when a timeout was given and the wait did not succeed, so a
-                // timed-out command is not left running.
+                // timed-out command is not left running. Without a root, Run only tells that the
+                // task started, so a missing result is what shows it did not finish.
                 task.Cancel();
             }
 
@@ -281,8 +282,8 @@ namespace AdbHelper
         }
 
         /// <summary>
-        /// True when any row of the formatted listing has exactly one ':' and its second part
-        /// equals state exactly, case-sensitive.
+        /// True when a row of the formatted listing has exactly one ':', its first part is serial
+        /// and its second part equals state exactly, case-sensitive.
         /// </summary>
         public static bool CheckState(WaitableTask root, string serial, string state)
         {
@@ -304,7 +305,7 @@ namespace AdbHelper
 
                         if (cols.Length == 2)
                         {
-                            if (cols[1].Equals(state))
+                            if (cols[0].Equals(serial) && cols[1].Equals(state))
                             {
                                 return true;
                             }
@@ -693,8 +694,8 @@ namespace AdbHelper
                 {
                     output = output.ToLower();
 
-                    // Rows are lowercased, so the prefix below matches only serials written in
-                    // lowercase. delay is used as the device-side port.
+                    // Rows are lowercased, so the prefix below is lowered too. delay is used as the
+                    // device-side port.
                     string[] rows = output.Split(new[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
 
                     foreach (string row in rows)
@@ -708,7 +709,7 @@ namespace AdbHelper
                             }
                         }
 
-                        if (row.StartsWith(string.Format(System.Globalization.NumberFormatInfo.InvariantInfo, @"{0}  tcp:{1} tcp:{2}", serial, port, delay)))
+                        if (row.StartsWith(string.Format(System.Globalization.NumberFormatInfo.InvariantInfo, @"{0} tcp:{1} tcp:{2}", serial, port, delay).ToLower()))
                         {
                             if (ForwardPort(root, port, delay, serial))
                             {
@@ -765,8 +766,8 @@ namespace AdbHelper
                     ++attempts;
                 }
 
-                // Last resort: walk upward from the requested port until a forward succeeds or the
-                // work is cancelled.
+                // Last resort: walk upward from the requested port until a forward succeeds, the
+                // work is cancelled or the device is gone.
                 if (!result)
                 {
                     nextPort = port;
@@ -781,6 +782,11 @@ namespace AdbHelper
                         if (result)
                         {
                             port = nextPort;
+                        }
+                        else if (GetState(root, serial) == UserState.Invalid)
+                        {
+                            // The device is no longer listed, so no other port would do.
+                            break;
                         }
                         else
                         {
@@ -920,7 +926,7 @@ namespace AdbHelper
         }
 
         /// <summary>
-        /// Closes adb and aapt, then kills every conhost process. Process ids of 10 and below are
+        /// Closes adb and aapt, then kills every adb process left. Process ids of 10 and below are
         /// never touched.
         /// </summary>
         internal static void ForceKillServer()
@@ -945,7 +951,7 @@ namespace AdbHelper
                     {
                         if (!process.HasExited)
                         {
-                            if (string.Equals(processName, @"conhost", StringComparison.OrdinalIgnoreCase) || IsForeignAdbProcess(process))
+                            if (string.Equals(processName, @"adb", StringComparison.OrdinalIgnoreCase) || IsForeignAdbProcess(process))
                             {
                                 Kill(process, string.Empty);
                             }

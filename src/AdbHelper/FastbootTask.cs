@@ -113,10 +113,12 @@ namespace AdbHelper
                                 dest = StringUtils.SafeConcat(path, guidFileName);
 
                                 push = new ETaskCommandLineAdbPushPackageFile(_serial, _package, dest, false, null, AdbTaskCallback.Task);
-                                RunAndWait(push, Resources.PushTitle, StepKind.Normal, 0.9);
-
-                                command = new FastbootCommandTask(_serial, dest, _mode, _state, null, AdbTaskCallback.Task);
-                                s = RunAndWait(command, Resources.FlashTitle, StepKind.Normal, 0.1);
+                                // The flash runs only on a file that reached the device.
+                                if (RunAndWait(push, Resources.PushTitle, StepKind.Normal, 0.9))
+                                {
+                                    command = new FastbootCommandTask(_serial, dest, _mode, _state, null, AdbTaskCallback.Task);
+                                    s = RunAndWait(command, Resources.FlashTitle, StepKind.Normal, 0.1);
+                                }
 
                                 if (!s)
                                 {

@@ -60,14 +60,20 @@ namespace AdbHelper
 
             if (Adb.Begin(this, true, true))
             {
-                if (Adb.SendCommand(StringTable.Get(1030)))
+                try
                 {
-                    if (Adb.GetState(false).Status == 0)
+                    if (Adb.SendCommand(StringTable.Get(1030)))
                     {
-                        bSuccess = Pull();
+                        if (Adb.GetState(false).Status == 0)
+                        {
+                            bSuccess = Pull();
+                        }
                     }
                 }
-                Adb.End();
+                finally
+                {
+                    Adb.End();
+                }
             }
             return bSuccess;
         }
@@ -111,6 +117,11 @@ namespace AdbHelper
                 {
                     if (remoteData.id == ID_DONE)
                     {
+                        if (localStream == null)
+                        {
+                            // An empty file sends no chunk; its local copy is created here.
+                            localStream = _localpathFile.OpenWrite(FileOptions.SequentialScan);
+                        }
                         bSuccess = true;
                         break;
                     }
@@ -118,8 +129,8 @@ namespace AdbHelper
                     {
                         if (localStream == null)
                         {
-                            // The local file is opened only when the first chunk arrives, so a
-                            // failure before that creates nothing locally.
+                            // The local file is opened only when the first chunk (or DONE) arrives,
+                            // so a failure before that creates nothing locally.
                             localStream = _localpathFile.OpenWrite(FileOptions.SequentialScan);
                         }
 
@@ -169,9 +180,10 @@ namespace AdbHelper
                     localStream.Dispose();
                 }
 
-                // A partial or failed pull removes the local target so no truncated file is left
-                // behind; an error during delete is only logged.
-                if (!bSuccess)
+                // A partial or failed pull removes the local target it opened so no truncated file
+                // is left behind; an error during delete is only logged. A file it never opened
+                // is not its own, and stays.
+                if (!bSuccess && localStream != null)
                 {
                     try
                     {

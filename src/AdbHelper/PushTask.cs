@@ -35,15 +35,21 @@ namespace AdbHelper
             bool bSuccess = false;
             if (Adb.Begin(this, true, true))
             {
-                // Opens the sync service and pushes only when the device answers with status 0.
-                if (Adb.SendCommand(StringTable.Get(1030)))
+                try
                 {
-                    if (Adb.GetState(false).Status == 0)
+                    // Opens the sync service and pushes only when the device answers with status 0.
+                    if (Adb.SendCommand(StringTable.Get(1030)))
                     {
-                        bSuccess = Push();
+                        if (Adb.GetState(false).Status == 0)
+                        {
+                            bSuccess = Push();
+                        }
                     }
                 }
-                Adb.End();
+                finally
+                {
+                    Adb.End();
+                }
             }
             return bSuccess;
         }
@@ -85,7 +91,7 @@ namespace AdbHelper
             byte[] pathContent = Encoding.UTF8.GetBytes(devicePath);
             // The SEND payload is the path followed by the formatted mode text, and the header
             // length covers both.
-            byte[] modeContent = Encoding.UTF8.GetBytes(string.Format(StringTable.Get(1066), 1050487));
+            byte[] modeContent = Encoding.UTF8.GetBytes(string.Format(StringTable.Get(1066), 33279));
             request.length = pathContent.Length + modeContent.Length;
             Adb.WriteStruct(request);
             Adb.Write(pathContent, 0, pathContent.Length);

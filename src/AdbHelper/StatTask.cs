@@ -28,33 +28,34 @@ namespace AdbHelper
             // If there is no known suffix, or the number does not parse, the value is returned
             // unchanged.
             double newValue = oldValue;
+            double parsed;
             if (str.EndsWith(StringTable.Get(65), StringComparison.OrdinalIgnoreCase))
             {
                 // Only the last character is removed, so each suffix must be a single character.
-                if (double.TryParse(str.Substring(0, str.Length - 1), out newValue))
+                if (double.TryParse(str.Substring(0, str.Length - 1), out parsed))
                 {
-                    newValue *= 1024.0 * 1024.0;
+                    newValue = parsed * 1024.0 * 1024.0;
                 }
             }
             else if (str.EndsWith(StringTable.Get(68), StringComparison.OrdinalIgnoreCase))
             {
-                if (double.TryParse(str.Substring(0, str.Length - 1), out newValue))
+                if (double.TryParse(str.Substring(0, str.Length - 1), out parsed))
                 {
-                    newValue *= 1024.0;
+                    newValue = parsed * 1024.0;
                 }
             }
             else if (str.EndsWith(StringTable.Get(71), StringComparison.OrdinalIgnoreCase))
             {
-                if (double.TryParse(str.Substring(0, str.Length - 1), out newValue))
+                if (double.TryParse(str.Substring(0, str.Length - 1), out parsed))
                 {
-                    newValue *= 1024.0 * 1024.0 * 1024.0;
+                    newValue = parsed * 1024.0 * 1024.0 * 1024.0;
                 }
             }
             else if (str.EndsWith(StringTable.Get(74), StringComparison.OrdinalIgnoreCase))
             {
-                if (double.TryParse(str.Substring(0, str.Length - 1), out newValue))
+                if (double.TryParse(str.Substring(0, str.Length - 1), out parsed))
                 {
-                    newValue *= 1024.0 * 1024.0 * 1024.0 * 1024.0;
+                    newValue = parsed * 1024.0 * 1024.0 * 1024.0 * 1024.0;
                 }
             }
             return newValue;
