@@ -151,7 +151,7 @@ namespace A
             var connected = false;
             ready = false;
             var firstAttempt = true;
-            while (!cancelled && (!((XJN)owner).ZL && !connected))
+            while (!cancelled && ((owner == null || !((XJN)owner).ZL) && !connected))
             {
                 try
                 {
@@ -219,6 +219,12 @@ namespace A
                                         return false;
                                     }
                                 }
+                            }
+                            else
+                            {
+                                // The server refused the version query; asking again would only
+                                // spin, so the connection fails.
+                                break;
                             }
                         }
                         else
@@ -447,9 +453,8 @@ namespace A
             string line;
             while (!this.IsCancelled && (line = reader.ReadLine()) != null)
             {
-                // Lines are concatenated without separators, so callers that split on newlines get
-                // the whole output as one line.
-                output.Append(line);
+                // Each line keeps its line break, so callers that split on newlines get the lines.
+                output.AppendLine(line);
                 if (onLine != null)
                 {
                     onLine.Invoke(line);

@@ -108,7 +108,7 @@ namespace A
                         }
                         else if (output.Contains(NQ.I(3840)))
                         {
-                            output = NQ.I(5113);
+                            WL = NQ.I(5113);
                             return false;
                         }
                         else if (output.Contains(NQ.I(3752)))
@@ -180,7 +180,7 @@ namespace A
             if (base.NB((YMN)command))
             {
                 output = JQ.I(BB.I((object)((KMN)command).QL), Environment.NewLine, ((KMN)command).WL);
-                Trace.WriteLine(AQ.I(NQ.I(5326), WL));
+                Trace.WriteLine(AQ.I(NQ.I(5326), output));
                 if (output != null)
                 {
                     output = output.ToLower();

@@ -179,7 +179,7 @@ namespace A
                                     TW = 0;
                                 }
 
-                                message.Append(WL);
+                                message.Append(base.WL);
                                 break;
                             }
                             else if (line.StartsWith(NQ.I(3752)))
