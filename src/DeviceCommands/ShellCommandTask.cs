@@ -81,23 +81,28 @@ namespace DeviceCommands {
 					collectOutput = true;
 
 					// A second word starting with '-' is read as an option. Otherwise the second
-					// and third words are passed through as plain arguments.
+					// and third words are passed through as plain arguments. A form without the
+					// words it needs is reported as an unknown command is, and nothing runs.
 					if (this.parts.Length > 1 && this.parts[1][0] == '-') {
 						string option = this.parts[1].ToLower();
 
 						if (option == GD.I(5776)) {
 							arguments = WithSerial(GD.I(5854));
-						} else if (option == GD.I(5789)) {
+						} else if (option == GD.I(5789) && this.parts.Length > 2) {
 							arguments = string.Format(GD.I(5879), WithSerial(GD.I(5894)), this.parts[2]);
 						} else if (option == GD.I(5806)) {
 							arguments = WithSerial(GD.I(5917));
-						} else if (option == GD.I(5831)) {
+						} else if (option == GD.I(5831) && this.parts.Length > 2) {
 							arguments = string.Format(GD.I(5948), WithSerial(GD.I(5971)), this.parts[1], this.parts[2]);
 						}
-					} else {
+					} else if (this.parts.Length > 2) {
 						arguments = string.Format(GD.I(5948), WithSerial(GD.I(5355)), this.parts[1], this.parts[2]);
 					}
-				} else if (command == GD.I(5385)) {
+					if (arguments.Length == 0) {
+						mode = CommandMode.None;
+						OUK.I(string.Format(GD.I(6098), commandLine), (NUK)17);
+					}
+				} else if (command == GD.I(5385) && this.parts.Length > 1) {
 					collectOutput = true;
 					mode = CommandMode.Stream;
 					arguments = BuildCommand(GD.I(5385), this.parts);
