@@ -23,8 +23,8 @@ namespace ZALRELIN.Device.Android
 
         private static ProcessStartInfo AdbProcessTaskStartInfo(string deviceSN, string arguments, string adbPath)
         {
-            // The device prefix from W.ADBProcessArguments is placed before the command text, so
-            // the serial selector comes ahead of the adb subcommand.
+            // The device prefix from Resources.ADBProcessArguments is placed before the command
+            // text, so the serial selector comes ahead of the adb subcommand.
             var pri = new ProcessStartInfo(adbPath, AdbArguments(deviceSN, arguments));
             pri.CreateNoWindow = true;
             pri.WindowStyle = ProcessWindowStyle.Hidden;
@@ -39,7 +39,7 @@ namespace ZALRELIN.Device.Android
             // With a null or empty serial no device selector is added, and adb picks the device
             // itself.
             if (!string.IsNullOrEmpty(deviceSN)) {
-                return string.Format(W.ADBProcessArguments, deviceSN) + arguments;
+                return string.Format(Resources.ADBProcessArguments, deviceSN) + arguments;
             }
             return arguments;
         }

@@ -71,7 +71,7 @@ namespace ZALRELIN.Device.Android
                     // Standard output and error text are joined so the keyword checks below see
                     // both.
                     output = task.Result as string + Environment.NewLine + task.ErrorText; // Combined output 
-                    Trace.WriteLine(W.ModuleName + output);
+                    Trace.WriteLine(Resources.ModuleName + output);
                     if (output != null)
                     {
                         // Lowercased so matches are case-insensitive; every pattern below must
@@ -96,7 +96,7 @@ namespace ZALRELIN.Device.Android
                         }
                         else if (output.Contains("pkg: "))
                         {
-                            this.ErrorText = W.AndroidAppInstallFailedNoMemory;
+                            this.ErrorText = Resources.AndroidAppInstallFailedNoMemory;
                             return false;
                         }
                         else if (output.Contains("failure"))
@@ -110,7 +110,7 @@ namespace ZALRELIN.Device.Android
                             }
                             else if (output.Contains("permission denied"))
                             {
-                                this.ErrorText = W.AndroidAppInstallFailedPermission;
+                                this.ErrorText = Resources.AndroidAppInstallFailedPermission;
                                 this.ErrorCode = 8;
                             }
                             return false;

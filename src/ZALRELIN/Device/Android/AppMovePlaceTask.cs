@@ -52,7 +52,7 @@ namespace ZALRELIN.Device.Android
             if (this.ExecuteTask(task))
             {
                 output = task.Result as string + Environment.NewLine + task.ErrorText; // Combined output
-                Trace.WriteLine(W.ModuleName + output);
+                Trace.WriteLine(Resources.ModuleName + output);
                 if (output != null)
                 {
                     // Lowercased, so the "package: " prefix and "failed" match in any case.

@@ -3,7 +3,7 @@ namespace ZALRELIN.Device.Android
     /// <summary>
     /// Texts of the Android tasks.
     /// </summary>
-    internal static class W
+    internal static class Resources
     {
         /// <summary>
         /// The serial selector set before the command, as adb and fastboot take it.
