@@ -25,13 +25,13 @@ namespace ZALRELIN.Device.Android
         {
             // The device prefix from Resources.ADBProcessArguments is placed before the command
             // text, so the serial selector comes ahead of the adb subcommand.
-            var pri = new ProcessStartInfo(adbPath, AdbArguments(deviceSN, arguments));
-            pri.CreateNoWindow = true;
-            pri.WindowStyle = ProcessWindowStyle.Hidden;
+            var startInfo = new ProcessStartInfo(adbPath, AdbArguments(deviceSN, arguments));
+            startInfo.CreateNoWindow = true;
+            startInfo.WindowStyle = ProcessWindowStyle.Hidden;
             // UseShellExecute must stay false for CreateNoWindow to take effect and for output to
             // be read from the process.
-            pri.UseShellExecute = false;
-            return pri;
+            startInfo.UseShellExecute = false;
+            return startInfo;
         }
 
         private static string AdbArguments(string deviceSN, string arguments)
@@ -54,12 +54,12 @@ namespace ZALRELIN.Device.Android
 		                            SyncCompletedHandler completed, object userState)
         {
             ADBProcessTask task = new ADBProcessTask(deviceSn, cmd, adbPath, completed, userState);
-            bool flag;
+            bool started;
             if (parentTask != null)
-                flag = parentTask.ExecuteTask(task);
+                started = parentTask.ExecuteTask(task);
             else
-                flag = task.Start(true);
-            if (flag)
+                started = task.Start(true);
+            if (started)
             {
                 // Waits without a timeout (-1), so a hung adb process blocks the caller
                 // indefinitely.

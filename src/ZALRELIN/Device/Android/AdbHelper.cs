@@ -25,7 +25,7 @@ namespace ZALRELIN.Device.Android
 		public static IAsyncTask Execute(string cmd, string deviceSn, SyncCompletedHandler completed, object userState)
 		{
 			AsyncTask task = GetExecuteTask(cmd, deviceSn, completed, userState);
-			bool ok = task.Start();
+			task.Start();
 			return task;
 		}
 
@@ -192,8 +192,7 @@ namespace ZALRELIN.Device.Android
 			{
 				return AndroidDeviceStatus.None;
 			}
-			string s = state.ToLower();
-			switch (s)
+			switch (state.ToLower())
 			{
 				case "device":
 					return AndroidDeviceStatus.Device;
@@ -266,8 +265,7 @@ namespace ZALRELIN.Device.Android
 			versionCode = 0;
 			versionName = string.Empty;
 			AndroidPackageVersionTask task = new AndroidPackageVersionTask(deviceSn, package, null, null);
-			bool isOk = task.WaitDone();
-			if (isOk)
+			if (task.WaitDone())
 			{
 				try
 				{
@@ -338,17 +336,17 @@ namespace ZALRELIN.Device.Android
 			string tmp;
 			string strCommand = "shell getprop " + propName;
 			bool ok = Execute(parentTask, strCommand, deviceSn, milliseconds, out tmp);
-			string tttt = StringUtils.SafeToLower(tmp);
+			string lowered = StringUtils.SafeToLower(tmp);
 			if (!ok)
 			{
 				// A "protocol fault" failure is retried exactly once with the same command.
-				if (tttt.Contains("protocol fault"))
+				if (lowered.Contains("protocol fault"))
 				{
 					ok = Execute(parentTask, strCommand, deviceSn, milliseconds, out tmp);
 				}
 			}
-			tttt = StringUtils.SafeToLower(tmp);
-			if (tttt != null)
+			lowered = StringUtils.SafeToLower(tmp);
+			if (lowered != null)
 			{
 				// These checks use the case-sensitive original output, not the lower-cased copy.
 				if (tmp.Contains("more than one device/emulator"))
@@ -417,7 +415,7 @@ namespace ZALRELIN.Device.Android
 		public static bool RestartADB(IAsyncTaskExecution parentTask)
 		{
 			string output;
-			bool ok = Execute(parentTask, "kill-server", null, out output);
+			Execute(parentTask, "kill-server", null, out output);
 			StartADB(parentTask);
 			// Always returns true, whatever the kill and start commands report.
 			return true;
@@ -426,7 +424,7 @@ namespace ZALRELIN.Device.Android
 		public static void StartADB(IAsyncTaskExecution parentTask)
 		{
 			string output;
-			bool result = Execute(parentTask, "start-server", null, null, null, out output);
+			Execute(parentTask, "start-server", null, null, null, out output);
 		}
 
 		public static AsyncTask GetWaitForDevice(IAsyncTaskExecution parentTask, string deviceSN, SyncCompletedHandler completed, object userState)
@@ -445,27 +443,27 @@ namespace ZALRELIN.Device.Android
 		{
 			string msg;
 			bool ok = Execute(parentTask, cmd, deviceSN, 20000, out msg);
-			string tttt = StringUtils.SafeToLower(msg);
+			string lowered = StringUtils.SafeToLower(msg);
 			// Output containing "done!" is treated like a failure and is checked for known adb
 			// errors. Only an error that matches none of them returns Error instead of throwing.
-			if (!ok || tttt.Contains("done!"))
+			if (!ok || lowered.Contains("done!"))
 			{
-				if (tttt.Contains("more than one device/emulator"))
+				if (lowered.Contains("more than one device/emulator"))
 				{
 					throw new DeviceNeedAuthException();
 				}
-				if (tttt.Contains("unauthorized"))
+				if (lowered.Contains("unauthorized"))
 				{
 					throw new DeviceNeedAuthException();
 				}
-				if (tttt.Contains("device offline"))
+				if (lowered.Contains("device offline"))
 				{
 					// An offline device also ends the ACDaemon and ADBUI processes before the
 					// exception is raised.
-					Kill_AlDeviceProcess();
+					KillAllDeviceProcesses();
 					throw new DeviceNotFoundException();
 				}
-				if (tttt.Contains("still running?"))
+				if (lowered.Contains("still running?"))
 				{
 					throw new DaemonNotExistsException();
 				}
@@ -478,29 +476,29 @@ namespace ZALRELIN.Device.Android
 		{
 			string msg;
 			bool ok = Execute(parentTask, cmd, deviceSN, 20000, out msg);
-			string tttt = StringUtils.SafeToLower(msg);
-			if (!ok || tttt.Contains("done!"))
+			string lowered = StringUtils.SafeToLower(msg);
+			if (!ok || lowered.Contains("done!"))
 			{
 				// Stop checks "could not access network" first, before the checks it shares with
 				// StartUp.
-				if (tttt.Contains("could not access network"))
+				if (lowered.Contains("could not access network"))
 				{
 					throw new UnknownCommandException();
 				}
-				if (tttt.Contains("more than one device/emulator"))
+				if (lowered.Contains("more than one device/emulator"))
 				{
 					throw new DeviceNeedAuthException();
 				}
-				if (tttt.Contains("unauthorized"))
+				if (lowered.Contains("unauthorized"))
 				{
 					throw new DeviceNeedAuthException();
 				}
-				if (tttt.Contains("device offline"))
+				if (lowered.Contains("device offline"))
 				{
-					Kill_AlDeviceProcess();
+					KillAllDeviceProcesses();
 					throw new DeviceNotFoundException();
 				}
-				if (tttt.Contains("still running?"))
+				if (lowered.Contains("still running?"))
 				{
 					throw new DaemonNotExistsException();
 				}
@@ -537,15 +535,15 @@ namespace ZALRELIN.Device.Android
 			IList activePort = new ArrayList();
 			foreach (IPEndPoint endpoint in ipEndPoints)
 			{
-				int i = activePort.Add(endpoint.Port);
+				activePort.Add(endpoint.Port);
 			}
 			foreach (IPEndPoint endpoint in ipEndPoint2s)
 			{
-				int i = activePort.Add(endpoint.Port);
+				activePort.Add(endpoint.Port);
 			}
 			foreach (TcpConnectionInformation tcpInfo in tcpConnections)
 			{
-				int i = activePort.Add(tcpInfo.LocalEndPoint.Port);
+				activePort.Add(tcpInfo.LocalEndPoint.Port);
 			}
 			return activePort;
 		}
@@ -696,16 +694,16 @@ namespace ZALRELIN.Device.Android
 			// msg is lowered before the null checks below, so it must be non-null here.
 			msg = msg.ToLower();
 			Trace.WriteLine("Forward " + remotePort + " " + msg);
-			if ((!ok))
+			if (!ok)
 			{
 				// "bind failure" is reported as the device being offline. "address already in use"
 				// without "device offline", or no message at all, returns false so the caller
 				// tries another port.
-				if ((msg != null) && (msg.ToLower().Contains("bind failure")))
+				if ((msg != null) && (msg.Contains("bind failure")))
 				{
 					throw new AdbDeviceOfflineException();
 				}
-				if ((msg == null) || ((msg.ToLower().Contains("address already in use")) && (!msg.ToLower().Contains("device offline"))))
+				if ((msg == null) || ((msg.Contains("address already in use")) && (!msg.Contains("device offline"))))
 				{
 					return false;
 				}
@@ -721,11 +719,11 @@ namespace ZALRELIN.Device.Android
 			if (!ok)
 			{
 				msg = msg.ToLower();
-				if ((msg != null) && (msg.ToLower().Contains("bind failure")))
+				if ((msg != null) && (msg.Contains("bind failure")))
 				{
 					throw new AdbDeviceOfflineException();
 				}
-				if ((msg == null) || (msg.ToLower().Contains("address already in use")))
+				if ((msg == null) || (msg.Contains("address already in use")))
 				{
 					return false;
 				}
@@ -743,10 +741,10 @@ namespace ZALRELIN.Device.Android
 		public static void KillAllAdbs(IAsyncTaskExecution parentTask)
 		{
 			KillADBServer(parentTask);
-			Kill_AlADBProcess();
+			KillAllAdbProcesses();
 		}
 
-		private static void Kill_AlDeviceProcess()
+		private static void KillAllDeviceProcesses()
 		{
 			Process[] ps = Process.GetProcessesByName("ACDaemon");
 			foreach (Process p in ps)
@@ -776,7 +774,7 @@ namespace ZALRELIN.Device.Android
 			}
 		}
 
-		private static void Kill_AlADBProcess()
+		private static void KillAllAdbProcesses()
 		{
 			Process[] ps = Process.GetProcesses();
 			foreach (Process p in ps)

@@ -52,8 +52,6 @@ namespace ZALRELIN.Device.Android
                     return false;
                 }
 
-                int tick = Environment.TickCount;
-                        
                 StringBuilder sb = new StringBuilder();
 
                 output = string.Empty;
@@ -70,7 +68,7 @@ namespace ZALRELIN.Device.Android
                     
                     // Standard output and error text are joined so the keyword checks below see
                     // both.
-                    output = task.Result as string + Environment.NewLine + task.ErrorText; // Combined output 
+                    output = (task.Result as string) + Environment.NewLine + task.ErrorText; // Combined output 
                     Trace.WriteLine(Resources.ModuleName + output);
                     if (output != null)
                     {

@@ -51,7 +51,7 @@ namespace ZALRELIN.Device.Android
             // The output is only examined when the child task reports success.
             if (this.ExecuteTask(task))
             {
-                output = task.Result as string + Environment.NewLine + task.ErrorText; // Combined output
+                output = (task.Result as string) + Environment.NewLine + task.ErrorText; // Combined output
                 Trace.WriteLine(Resources.ModuleName + output);
                 if (output != null)
                 {

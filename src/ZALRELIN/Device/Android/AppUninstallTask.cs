@@ -40,8 +40,6 @@ namespace ZALRELIN.Device.Android
             if (!string.IsNullOrEmpty(this.deviceSN))
             {
                 // 开始执行
-                int tick = Environment.TickCount;
-
                 try
                 {
                     UnInstallExecutionTask task = new UnInstallExecutionTask(this.deviceSN, this.packageName, this.options, null, null);

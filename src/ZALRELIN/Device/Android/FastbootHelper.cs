@@ -16,7 +16,7 @@ namespace ZALRELIN.Device.Android
             // The start result is ignored; callers must check the returned task's state
             // themselves.
             AsyncProcessTask asyncExecuteTask = GetExecuteTask(cmd, deviceSn, completed, userState);
-            bool flag = asyncExecuteTask.Start();
+            asyncExecuteTask.Start();
             return asyncExecuteTask;
         }
 
@@ -48,12 +48,12 @@ namespace ZALRELIN.Device.Android
                                     SyncCompletedHandler completed, object userState)
         {
             FastbootExecutionTask task = new FastbootExecutionTask(deviceSn, cmd, completed, userState);
-            bool flag;
+            bool ran;
             if (parentTask != null)
-                flag = parentTask.ExecuteTask(task);
+                ran = parentTask.ExecuteTask(task);
             else
-                flag = task.Run();
-            if (flag)
+                ran = task.Run();
+            if (ran)
             {
                 // Waits without a timeout (-1) for completion.
                 IAsyncTaskCompletedEventArgs completeArgs = task.WaitResult(-1);
