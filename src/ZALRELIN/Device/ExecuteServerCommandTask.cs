@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using AdbHelper;
 using ZALRELIN.Device.Tasks;
 
 
@@ -48,33 +49,33 @@ namespace ZALRELIN.Device
                 if (commandIndexes == null)
                 {
                     Dictionary<string, int> indexes = new Dictionary<string, int>(27);
-                    indexes.Add(StringPool.Get(5369), 0);
-                    indexes.Add(StringPool.Get(1425), 1);
-                    indexes.Add(StringPool.Get(2599), 2);
-                    indexes.Add(StringPool.Get(2630), 3);
-                    indexes.Add(StringPool.Get(5384), 4);
-                    indexes.Add(StringPool.Get(2530), 5);
-                    indexes.Add(StringPool.Get(5403), 6);
-                    indexes.Add(StringPool.Get(2574), 7);
-                    indexes.Add(StringPool.Get(2551), 8);
-                    indexes.Add(StringPool.Get(5426), 9);
-                    indexes.Add(StringPool.Get(5441), 9);
-                    indexes.Add(StringPool.Get(5456), 10);
-                    indexes.Add(StringPool.Get(5467), 11);
-                    indexes.Add(StringPool.Get(5502), 12);
-                    indexes.Add(StringPool.Get(5533), 13);
-                    indexes.Add(StringPool.Get(5546), 13);
-                    indexes.Add(StringPool.Get(5561), 13);
-                    indexes.Add(StringPool.Get(5572), 13);
-                    indexes.Add(StringPool.Get(5579), 13);
-                    indexes.Add(StringPool.Get(5588), 13);
-                    indexes.Add(StringPool.Get(5617), 13);
-                    indexes.Add(StringPool.Get(5644), 14);
-                    indexes.Add(StringPool.Get(1011), 14);
-                    indexes.Add(StringPool.Get(5653), 15);
-                    indexes.Add(StringPool.Get(5668), 16);
-                    indexes.Add(StringPool.Get(5687), 17);
-                    indexes.Add(StringPool.Get(5708), 18);
+                    indexes.Add(StringTable.Get(5369), 0);
+                    indexes.Add(StringTable.Get(1425), 1);
+                    indexes.Add(StringTable.Get(2599), 2);
+                    indexes.Add(StringTable.Get(2630), 3);
+                    indexes.Add(StringTable.Get(5384), 4);
+                    indexes.Add(StringTable.Get(2530), 5);
+                    indexes.Add(StringTable.Get(5403), 6);
+                    indexes.Add(StringTable.Get(2574), 7);
+                    indexes.Add(StringTable.Get(2551), 8);
+                    indexes.Add(StringTable.Get(5426), 9);
+                    indexes.Add(StringTable.Get(5441), 9);
+                    indexes.Add(StringTable.Get(5456), 10);
+                    indexes.Add(StringTable.Get(5467), 11);
+                    indexes.Add(StringTable.Get(5502), 12);
+                    indexes.Add(StringTable.Get(5533), 13);
+                    indexes.Add(StringTable.Get(5546), 13);
+                    indexes.Add(StringTable.Get(5561), 13);
+                    indexes.Add(StringTable.Get(5572), 13);
+                    indexes.Add(StringTable.Get(5579), 13);
+                    indexes.Add(StringTable.Get(5588), 13);
+                    indexes.Add(StringTable.Get(5617), 13);
+                    indexes.Add(StringTable.Get(5644), 14);
+                    indexes.Add(StringTable.Get(1011), 14);
+                    indexes.Add(StringTable.Get(5653), 15);
+                    indexes.Add(StringTable.Get(5668), 16);
+                    indexes.Add(StringTable.Get(5687), 17);
+                    indexes.Add(StringTable.Get(5708), 18);
                     commandIndexes = indexes;
                 }
 
@@ -112,24 +113,24 @@ namespace ZALRELIN.Device
             switch (index)
             {
                 case 0:
-                    adbCommand = StringPool.Get(3908);
+                    adbCommand = StringTable.Get(3908);
                     kind = CommandKind.Simple;
                     readAllOutput = false;
                     break;
                 case 1:
-                    adbCommand = StringPool.Get(5723);
+                    adbCommand = StringTable.Get(5723);
                     kind = CommandKind.Simple;
                     readAllOutput = true;
                     break;
                 case 2:
                     readAllOutput = true;
                     kind = CommandKind.Simple;
-                    adbCommand = FormatDeviceCommand(StringPool.Get(5748));
+                    adbCommand = FormatDeviceCommand(StringTable.Get(5748));
                     break;
                 case 3:
                     readAllOutput = true;
                     kind = CommandKind.WaitState;
-                    adbCommand = FormatDeviceCommand(StringPool.Get(5384));
+                    adbCommand = FormatDeviceCommand(StringTable.Get(5384));
                     break;
                 case 4:
                     readAllOutput = true;
@@ -139,7 +140,7 @@ namespace ZALRELIN.Device
                 case 5:
                     readAllOutput = false;
                     kind = CommandKind.Recoverable;
-                    adbCommand = string.Format(StringPool.Get(5773), this.ConnectionId);
+                    adbCommand = string.Format(StringTable.Get(5773), this.ConnectionId);
                     break;
                 case 6:
                     readAllOutput = false;
@@ -149,12 +150,12 @@ namespace ZALRELIN.Device
                     result = ServerControl.Restart(this);
                     return false;
                 case 7:
-                    adbCommand = StringPool.Get(5812);
+                    adbCommand = StringTable.Get(5812);
                     kind = CommandKind.StartServer;
                     readAllOutput = false;
                     break;
                 case 8:
-                    adbCommand = StringPool.Get(4349);
+                    adbCommand = StringTable.Get(4349);
                     kind = CommandKind.KillServer;
                     readAllOutput = false;
                     break;
@@ -168,26 +169,26 @@ namespace ZALRELIN.Device
                     {
                         string option = words[1].ToLower();
 
-                        if (option == StringPool.Get(5847))
+                        if (option == StringTable.Get(5847))
                         {
-                            adbCommand = FormatDeviceCommand(StringPool.Get(5925));
+                            adbCommand = FormatDeviceCommand(StringTable.Get(5925));
                         }
-                        else if (option == StringPool.Get(5860) && words.Length > 2)
+                        else if (option == StringTable.Get(5860) && words.Length > 2)
                         {
-                            adbCommand = string.Format(StringPool.Get(5950), FormatDeviceCommand(StringPool.Get(5965)), words[2]);
+                            adbCommand = string.Format(StringTable.Get(5950), FormatDeviceCommand(StringTable.Get(5965)), words[2]);
                         }
-                        else if (option == StringPool.Get(5877))
+                        else if (option == StringTable.Get(5877))
                         {
-                            adbCommand = FormatDeviceCommand(StringPool.Get(5988));
+                            adbCommand = FormatDeviceCommand(StringTable.Get(5988));
                         }
-                        else if (option == StringPool.Get(5902) && words.Length > 2)
+                        else if (option == StringTable.Get(5902) && words.Length > 2)
                         {
-                            adbCommand = string.Format(StringPool.Get(6019), FormatDeviceCommand(StringPool.Get(6042)), words[1], words[2]);
+                            adbCommand = string.Format(StringTable.Get(6019), FormatDeviceCommand(StringTable.Get(6042)), words[1], words[2]);
                         }
                     }
                     else if (words.Length > 2)
                     {
-                        adbCommand = string.Format(StringPool.Get(6019), FormatDeviceCommand(StringPool.Get(5426)), words[1], words[2]);
+                        adbCommand = string.Format(StringTable.Get(6019), FormatDeviceCommand(StringTable.Get(5426)), words[1], words[2]);
                     }
                     if (adbCommand.Length == 0)
                     {
@@ -204,15 +205,15 @@ namespace ZALRELIN.Device
                     readAllOutput = true;
                     kind = CommandKind.Streaming;
                     // Builds the mapped text followed by words[1], then the remaining words.
-                    adbCommand = JoinArguments(StringPool.Get(5456), words);
+                    adbCommand = JoinArguments(StringTable.Get(5456), words);
                     break;
                 case 11:
-                    adbCommand = StringPool.Get(6075);
+                    adbCommand = StringTable.Get(6075);
                     kind = CommandKind.Streaming;
                     readAllOutput = true;
                     break;
                 case 12:
-                    adbCommand = StringPool.Get(6110);
+                    adbCommand = StringTable.Get(6110);
                     kind = CommandKind.Streaming;
                     readAllOutput = true;
                     break;
@@ -220,7 +221,7 @@ namespace ZALRELIN.Device
                     kind = CommandKind.Streaming;
                     // The typed word itself goes into the format, so each alias mapped to 13 gives
                     // a different command. Only words[1] is appended and later words are dropped.
-                    adbCommand = string.Format(StringPool.Get(6141), command);
+                    adbCommand = string.Format(StringTable.Get(6141), command);
                     if (words.Length > 1)
                     {
                         adbCommand += words[1];
@@ -230,7 +231,7 @@ namespace ZALRELIN.Device
                 case 14:
                     kind = CommandKind.FileTransfer;
                     readAllOutput = true;
-                    adbCommand = StringPool.Get(1030);
+                    adbCommand = StringTable.Get(1030);
                     break;
                 case 15:
                     kind = CommandKind.Package;
@@ -244,7 +245,7 @@ namespace ZALRELIN.Device
                     break;
                 case 17:
                     kind = CommandKind.Simple;
-                    adbCommand = string.Format(StringPool.Get(6150), command);
+                    adbCommand = string.Format(StringTable.Get(6150), command);
                     if (words.Length > 1)
                     {
                         adbCommand += words[1];
@@ -255,7 +256,7 @@ namespace ZALRELIN.Device
                     kind = CommandKind.Checked;
                     // Builds the same text as case 17. The Checked kind also requires the reply to
                     // start with one of two prefixes.
-                    adbCommand = string.Format(StringPool.Get(6150), command);
+                    adbCommand = string.Format(StringTable.Get(6150), command);
                     if (words.Length > 1)
                     {
                         adbCommand += words[1];
@@ -263,7 +264,7 @@ namespace ZALRELIN.Device
                     readAllOutput = true;
                     break;
                 default:
-                    JLogger.Log(string.Format(StringPool.Get(6169), commandLine), LogLevel.ERR);
+                    JLogger.Log(string.Format(StringTable.Get(6169), commandLine), LogLevel.ERR);
                     break;
             }
 
@@ -323,11 +324,11 @@ namespace ZALRELIN.Device
 
             // The third Open flag is cleared only for commands that start with one fixed prefix.
             // The same test is repeated in every runner below.
-            if (Adb.Open(this, true, !command.StartsWith(StringPool.Get(6218), StringComparison.OrdinalIgnoreCase)))
+            if (Adb.Open(this, true, !command.StartsWith(StringTable.Get(6218), StringComparison.OrdinalIgnoreCase)))
             {
                 // This is the start-server text from case 7. It is not sent, because a successful
                 // Open already counts as success.
-                if (string.Equals(command, StringPool.Get(5812), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(command, StringTable.Get(5812), StringComparison.OrdinalIgnoreCase))
                 {
                     result = true;
                 }
@@ -376,9 +377,9 @@ namespace ZALRELIN.Device
         {
             bool result = false;
 
-            if (Adb.Open(this, true, !command.StartsWith(StringPool.Get(6218), StringComparison.OrdinalIgnoreCase)))
+            if (Adb.Open(this, true, !command.StartsWith(StringTable.Get(6218), StringComparison.OrdinalIgnoreCase)))
             {
-                if (string.Equals(command, StringPool.Get(5812), StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(command, StringTable.Get(5812), StringComparison.OrdinalIgnoreCase))
                 {
                     result = true;
                 }
@@ -387,16 +388,16 @@ namespace ZALRELIN.Device
                     AdbResponse response = Adb.ReadResponse(readAllOutput);
                     WriteResponse(response);
                     result = response.Status == ResponseStatus.Okay
-                        || string.Equals(response.Text, StringPool.Get(231), StringComparison.OrdinalIgnoreCase);
+                        || string.Equals(response.Text, StringTable.Get(231), StringComparison.OrdinalIgnoreCase);
                 }
 
                 Adb.Close();
             }
 
             // The restart happens only if the kill succeeded. A failed kill leaves result false.
-            if (!result && KillServer(StringPool.Get(4349)))
+            if (!result && KillServer(StringTable.Get(4349)))
             {
-                result = StartServer(StringPool.Get(5812));
+                result = StartServer(StringTable.Get(5812));
             }
 
             return result;
@@ -406,7 +407,7 @@ namespace ZALRELIN.Device
         {
             bool result = false;
 
-            if (Adb.Open(this, true, !command.StartsWith(StringPool.Get(6218), StringComparison.OrdinalIgnoreCase)))
+            if (Adb.Open(this, true, !command.StartsWith(StringTable.Get(6218), StringComparison.OrdinalIgnoreCase)))
             {
                 if (Adb.Send(command))
                 {
@@ -477,7 +478,7 @@ namespace ZALRELIN.Device
         {
             bool result = false;
 
-            if (Adb.Open(this, true, !command.StartsWith(StringPool.Get(6218), StringComparison.OrdinalIgnoreCase)))
+            if (Adb.Open(this, true, !command.StartsWith(StringTable.Get(6218), StringComparison.OrdinalIgnoreCase)))
             {
                 if (Adb.Send(command))
                 {
@@ -485,8 +486,8 @@ namespace ZALRELIN.Device
                     WriteResponse(response);
                     result = response.Status == ResponseStatus.Okay
                         && response.Text != null
-                        && (response.Text.StartsWith(StringPool.Get(6227), StringComparison.OrdinalIgnoreCase)
-                            || response.Text.StartsWith(StringPool.Get(6252), StringComparison.OrdinalIgnoreCase));
+                        && (response.Text.StartsWith(StringTable.Get(6227), StringComparison.OrdinalIgnoreCase)
+                            || response.Text.StartsWith(StringTable.Get(6252), StringComparison.OrdinalIgnoreCase));
                 }
 
                 Adb.Close();
@@ -517,10 +518,10 @@ namespace ZALRELIN.Device
                 Adb.Reset();
                 // Rebuilt on each pass from the current ConnectionId, so the passed-in text is
                 // replaced.
-                command = FormatDeviceCommand(StringPool.Get(5384));
+                command = FormatDeviceCommand(StringTable.Get(5384));
 
                 // If Open fails, the loop ends and Success is returned as it stands.
-                if (!Adb.Open(this, startServer, !command.StartsWith(StringPool.Get(6218), StringComparison.OrdinalIgnoreCase)))
+                if (!Adb.Open(this, startServer, !command.StartsWith(StringTable.Get(6218), StringComparison.OrdinalIgnoreCase)))
                 {
                     break;
                 }
@@ -554,8 +555,8 @@ namespace ZALRELIN.Device
                     }
 
                     string state = response.Text;
-                    bool isUnknown = string.Equals(state, StringPool.Get(2102), StringComparison.OrdinalIgnoreCase);
-                    bool isOffline = string.Equals(state, StringPool.Get(2070), StringComparison.OrdinalIgnoreCase);
+                    bool isUnknown = string.Equals(state, StringTable.Get(2102), StringComparison.OrdinalIgnoreCase);
+                    bool isOffline = string.Equals(state, StringTable.Get(2070), StringComparison.OrdinalIgnoreCase);
 
                     // An unknown or offline reply is replaced by a direct query, which may return
                     // a different text or an empty one.
@@ -573,7 +574,7 @@ namespace ZALRELIN.Device
                         // The first time this one state is seen it is skipped and not stored in
                         // lastState. The next poll with the same state then differs from lastState
                         // and is reported, one poll later.
-                        if (!initialStateSkipped && state == StringPool.Get(1920))
+                        if (!initialStateSkipped && state == StringTable.Get(1920))
                         {
                             initialStateSkipped = true;
                         }
@@ -585,10 +586,10 @@ namespace ZALRELIN.Device
                             // but shown as the unknown text.
                             if (string.IsNullOrEmpty(state))
                             {
-                                state = StringPool.Get(2102);
+                                state = StringTable.Get(2102);
                             }
 
-                            WriteOutput(string.Format(StringPool.Get(6293), state));
+                            WriteOutput(string.Format(StringTable.Get(6293), state));
                         }
                     }
                     else if (watch.Elapsed.TotalSeconds >= 20d)
@@ -602,15 +603,15 @@ namespace ZALRELIN.Device
                         // offline rather than unknown.
                         if (string.IsNullOrEmpty(state) && isOffline)
                         {
-                            state = StringPool.Get(2070);
+                            state = StringTable.Get(2070);
                         }
 
                         if (string.IsNullOrEmpty(state))
                         {
-                            state = StringPool.Get(2102);
+                            state = StringTable.Get(2102);
                         }
 
-                        WriteOutput(string.Format(StringPool.Get(6293), state));
+                        WriteOutput(string.Format(StringTable.Get(6293), state));
                     }
                 }
 
@@ -628,7 +629,7 @@ namespace ZALRELIN.Device
         private string BuildShellCommand(string[] arguments)
         {
             StringBuilder builder = new StringBuilder();
-            builder.Append(StringPool.Get(6314));
+            builder.Append(StringTable.Get(6314));
             builder.Append(' ');
 
             for (int i = 0; i < arguments.Length; i++)
@@ -651,7 +652,7 @@ namespace ZALRELIN.Device
         private string JoinArguments(string command, string[] arguments)
         {
             StringBuilder builder = new StringBuilder();
-            builder.AppendFormat(StringPool.Get(5950), command, arguments[1]);
+            builder.AppendFormat(StringTable.Get(5950), command, arguments[1]);
             builder.Append(' ');
 
             for (int i = 2; i < arguments.Length; i++)
@@ -677,10 +678,10 @@ namespace ZALRELIN.Device
 
             if (!string.IsNullOrEmpty(connectionId))
             {
-                return string.Format(StringPool.Get(6331), connectionId, command);
+                return string.Format(StringTable.Get(6331), connectionId, command);
             }
 
-            return StringPool.Get(6370) + command;
+            return StringTable.Get(6370) + command;
         }
 
         /// <summary>

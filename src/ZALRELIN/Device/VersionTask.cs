@@ -1,3 +1,4 @@
+using AdbHelper;
 using ZALRELIN.Device.Tasks;
 
 
@@ -6,7 +7,7 @@ namespace ZALRELIN.Device
     internal class VersionTask : AdbCommandTask
     {
         public VersionTask(string connectionId, SyncCompletedHandler eventHandler, object owner)
-            : base(null, StringPool.Get(6386), connectionId, eventHandler, owner)
+            : base(null, StringTable.Get(6386), connectionId, eventHandler, owner)
         {
             Printers.Dispatch(this);
         }
@@ -20,7 +21,7 @@ namespace ZALRELIN.Device
         protected override void OnReadOutput(AsyncTaskReadLineEventArgs e)
         {
             base.OnReadOutput(e);
-            base.Success = e.Result == StringPool.Get(6381);
+            base.Success = e.Result == StringTable.Get(6381);
 
             base.SetCompleted(base.Success);
         }
