@@ -1,21 +1,22 @@
 namespace DeviceCommands {
 	using System.Diagnostics;
 	using Tasks;
+	using ZALRELIN.Configuration;
 	using ZALRELIN.Device;
 
-	internal class AdbProcessTask : HMK {
+	internal class AdbProcessTask : AsyncProcessTask {
 
 		/// <summary>
 		/// Set once in the static constructor, so every task uses the same executable.
 		/// </summary>
 		private static readonly string adbPath;
 
-		public AdbProcessTask(string serial, string arguments, BKK callback, object state)
+		public AdbProcessTask(string serial, string arguments, SyncCompletedHandler callback, object state)
 			: base(CreateStartInfo(serial, arguments), callback, state) {
 		}
 
 		static AdbProcessTask() {
-			adbPath = LRC.Z.Z.HB;
+			adbPath = AdbConfiguration.Current.Tools.AdbPath;
 		}
 
 		private static ProcessStartInfo CreateStartInfo(string serial, string arguments) {
@@ -31,7 +32,7 @@ namespace DeviceCommands {
 			if (!string.IsNullOrEmpty(serial)) {
 				// The formatted serial is placed before the arguments. An empty serial passes the
 				// arguments unchanged.
-				return string.Format(GD.I(3783), serial) + arguments;
+				return string.Format(StringTable.Get(3783), serial) + arguments;
 			}
 
 			return arguments;

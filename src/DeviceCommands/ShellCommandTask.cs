@@ -13,13 +13,13 @@ namespace DeviceCommands {
 	/// Turns one typed command line into an adb call and runs it. The first word picks the mode and
 	/// whether output is collected.
 	/// </summary>
-	internal class ShellCommandTask : NC, LMK, MMK {
+	internal class ShellCommandTask : ActionBase, LMK, IAsyncTask {
 
 		private string commandLine;
 		private string[] parts;
 		private bool collectOutput;
 
-		public ShellCommandTask(string serial, string commandLine, BKK callback, object state)
+		public ShellCommandTask(string serial, string commandLine, SyncCompletedHandler callback, object state)
 			: base(serial, callback, state) {
 			this.commandLine = commandLine;
 		}
@@ -39,44 +39,44 @@ namespace DeviceCommands {
 				// second word are lowered too, but later words keep their case.
 				string command = this.parts[0].ToLower();
 
-				if (command == GD.I(5298)) {
-					arguments = GD.I(3866);
+				if (command == StringTable.Get(5298)) {
+					arguments = StringTable.Get(3866);
 					mode = CommandMode.Shell;
 					collectOutput = false;
-				} else if (command == GD.I(1386)) {
-					arguments = GD.I(5652);
+				} else if (command == StringTable.Get(1386)) {
+					arguments = StringTable.Get(5652);
 					mode = CommandMode.Shell;
 					collectOutput = true;
-				} else if (command == GD.I(2560)) {
+				} else if (command == StringTable.Get(2560)) {
 					collectOutput = true;
 					mode = CommandMode.Shell;
-					arguments = WithSerial(GD.I(5677));
-				} else if (command == GD.I(2591)) {
+					arguments = WithSerial(StringTable.Get(5677));
+				} else if (command == StringTable.Get(2591)) {
 					collectOutput = true;
 					mode = CommandMode.Monitor;
-					arguments = WithSerial(GD.I(5313));
-				} else if (command == GD.I(5313)) {
+					arguments = WithSerial(StringTable.Get(5313));
+				} else if (command == StringTable.Get(5313)) {
 					collectOutput = true;
 					mode = CommandMode.Shell;
 					arguments = this.GetCommand();
-				} else if (command == GD.I(2491)) {
+				} else if (command == StringTable.Get(2491)) {
 					collectOutput = false;
 					mode = CommandMode.ShellWithFallback;
-					arguments = string.Format(GD.I(5702), this.BB);
-				} else if (command == GD.I(5332)) {
+					arguments = string.Format(StringTable.Get(5702), this.ConnectionId);
+				} else if (command == StringTable.Get(5332)) {
 					collectOutput = false;
 					mode = CommandMode.Shell;
-					result = PC.Z(this);
+					result = ServerControl.Restart(this);
 					return false;
-				} else if (command == GD.I(2535)) {
-					arguments = GD.I(5741);
+				} else if (command == StringTable.Get(2535)) {
+					arguments = StringTable.Get(5741);
 					mode = CommandMode.Connect;
 					collectOutput = false;
-				} else if (command == GD.I(2512)) {
-					arguments = GD.I(4307);
-					mode = CommandMode.Reset;
+				} else if (command == StringTable.Get(2512)) {
+					arguments = StringTable.Get(4307);
+					mode = CommandMode.KillServer;
 					collectOutput = false;
-				} else if (command == GD.I(5355) || command == GD.I(5370)) {
+				} else if (command == StringTable.Get(5355) || command == StringTable.Get(5370)) {
 					mode = CommandMode.Shell;
 					collectOutput = true;
 
@@ -86,65 +86,65 @@ namespace DeviceCommands {
 					if (this.parts.Length > 1 && this.parts[1][0] == '-') {
 						string option = this.parts[1].ToLower();
 
-						if (option == GD.I(5776)) {
-							arguments = WithSerial(GD.I(5854));
-						} else if (option == GD.I(5789) && this.parts.Length > 2) {
-							arguments = string.Format(GD.I(5879), WithSerial(GD.I(5894)), this.parts[2]);
-						} else if (option == GD.I(5806)) {
-							arguments = WithSerial(GD.I(5917));
-						} else if (option == GD.I(5831) && this.parts.Length > 2) {
-							arguments = string.Format(GD.I(5948), WithSerial(GD.I(5971)), this.parts[1], this.parts[2]);
+						if (option == StringTable.Get(5776)) {
+							arguments = WithSerial(StringTable.Get(5854));
+						} else if (option == StringTable.Get(5789) && this.parts.Length > 2) {
+							arguments = string.Format(StringTable.Get(5879), WithSerial(StringTable.Get(5894)), this.parts[2]);
+						} else if (option == StringTable.Get(5806)) {
+							arguments = WithSerial(StringTable.Get(5917));
+						} else if (option == StringTable.Get(5831) && this.parts.Length > 2) {
+							arguments = string.Format(StringTable.Get(5948), WithSerial(StringTable.Get(5971)), this.parts[1], this.parts[2]);
 						}
 					} else if (this.parts.Length > 2) {
-						arguments = string.Format(GD.I(5948), WithSerial(GD.I(5355)), this.parts[1], this.parts[2]);
+						arguments = string.Format(StringTable.Get(5948), WithSerial(StringTable.Get(5355)), this.parts[1], this.parts[2]);
 					}
 					if (arguments.Length == 0) {
 						mode = CommandMode.None;
-						OUK.I(string.Format(GD.I(6098), commandLine), (NUK)17);
+						JLogger.Log(string.Format(StringTable.Get(6098), commandLine), LogLevel.ERR);
 					}
-				} else if (command == GD.I(5385) && this.parts.Length > 1) {
+				} else if (command == StringTable.Get(5385) && this.parts.Length > 1) {
 					collectOutput = true;
 					mode = CommandMode.Stream;
-					arguments = BuildCommand(GD.I(5385), this.parts);
-				} else if (command == GD.I(5396)) {
-					arguments = GD.I(6004);
+					arguments = BuildCommand(StringTable.Get(5385), this.parts);
+				} else if (command == StringTable.Get(5396)) {
+					arguments = StringTable.Get(6004);
 					mode = CommandMode.Stream;
 					collectOutput = true;
-				} else if (command == GD.I(5431)) {
-					arguments = GD.I(6039);
+				} else if (command == StringTable.Get(5431)) {
+					arguments = StringTable.Get(6039);
 					mode = CommandMode.Stream;
 					collectOutput = true;
-				} else if (command == GD.I(5462) || command == GD.I(5475) || command == GD.I(5490) || command == GD.I(5501)
-					|| command == GD.I(5508) || command == GD.I(5517) || command == GD.I(5546)) {
+				} else if (command == StringTable.Get(5462) || command == StringTable.Get(5475) || command == StringTable.Get(5490) || command == StringTable.Get(5501)
+					|| command == StringTable.Get(5508) || command == StringTable.Get(5517) || command == StringTable.Get(5546)) {
 					// These commands share one format. Only the command word and an optional
 					// second word are added.
 					mode = CommandMode.Stream;
-					arguments = string.Format(GD.I(6070), command);
+					arguments = string.Format(StringTable.Get(6070), command);
 					if (this.parts.Length > 1) {
 						arguments = arguments + this.parts[1];
 					}
 					collectOutput = true;
-				} else if (command == GD.I(5573) || command == GD.I(1011)) {
-					mode = CommandMode.Install;
+				} else if (command == StringTable.Get(5573) || command == StringTable.Get(1011)) {
+					mode = CommandMode.FileTransfer;
 					collectOutput = true;
-					arguments = GD.I(1030);
-				} else if (command == GD.I(5582)) {
-					mode = CommandMode.Transfer;
+					arguments = StringTable.Get(1030);
+				} else if (command == StringTable.Get(5582)) {
+					mode = CommandMode.Package;
 					arguments = string.Empty;
-				} else if (command == GD.I(5597)) {
+				} else if (command == StringTable.Get(5597)) {
 					mode = CommandMode.Stream;
 					arguments = BuildArguments(this.parts);
 					collectOutput = true;
-				} else if (command == GD.I(5616)) {
+				} else if (command == StringTable.Get(5616)) {
 					mode = CommandMode.Shell;
-					arguments = string.Format(GD.I(6079), command);
+					arguments = string.Format(StringTable.Get(6079), command);
 					if (this.parts.Length > 1) {
 						arguments = arguments + this.parts[1];
 					}
 					collectOutput = true;
-				} else if (command == GD.I(5637)) {
+				} else if (command == StringTable.Get(5637)) {
 					mode = CommandMode.ResultCheck;
-					arguments = string.Format(GD.I(6079), command);
+					arguments = string.Format(StringTable.Get(6079), command);
 					if (this.parts.Length > 1) {
 						arguments = arguments + this.parts[1];
 					}
@@ -152,7 +152,7 @@ namespace DeviceCommands {
 				} else {
 					// An unknown command is only reported. Mode stays None, so nothing runs and
 					// the task result is false.
-					OUK.I(string.Format(GD.I(6098), commandLine), (NUK)17);
+					JLogger.Log(string.Format(StringTable.Get(6098), commandLine), LogLevel.ERR);
 				}
 			}
 
@@ -160,10 +160,10 @@ namespace DeviceCommands {
 		}
 
 		/// <summary>
-		/// Parsing comes first, then the run stops if QB is set or the task is already completed.
+		/// Parsing comes first, then the run stops if the task is canceled or already completed.
 		/// Mode None falls to default and yields false.
 		/// </summary>
-		protected override bool I(object state) {
+		protected override bool OnExecute(object state) {
 			bool result = false;
 			string arguments;
 			CommandMode mode;
@@ -172,7 +172,7 @@ namespace DeviceCommands {
 				return result;
 			}
 
-			if (base.QB) {
+			if (base.IsCanceled) {
 				return result;
 			}
 
@@ -190,11 +190,11 @@ namespace DeviceCommands {
 				case CommandMode.Stream:
 					result = StreamShell(arguments);
 					break;
-				case CommandMode.Install:
-					result = Install(arguments);
+				case CommandMode.FileTransfer:
+					result = TransferFile(arguments);
 					break;
-				case CommandMode.Transfer:
-					result = Transfer(arguments);
+				case CommandMode.Package:
+					result = InstallPackage(arguments);
 					break;
 				case CommandMode.ShellWithFallback:
 					result = RunShellWithFallback(arguments);
@@ -202,8 +202,8 @@ namespace DeviceCommands {
 				case CommandMode.Connect:
 					result = TestConnection(arguments);
 					break;
-				case CommandMode.Reset:
-					result = Reset(arguments);
+				case CommandMode.KillServer:
+					result = KillServer(arguments);
 					break;
 				case CommandMode.ResultCheck:
 					result = RunShellWithResult(arguments);
@@ -218,129 +218,129 @@ namespace DeviceCommands {
 		// Manages the call of a shell command. 
 		private bool RunShell(string arguments) {
 			bool result = false;
-			// The third argument is false only when arguments start with the GD.I(6147) prefix.
-			// Once connected, ar.I() runs on every path before returning.
-			bool connected = ar.I(this, true, !arguments.StartsWith(GD.I(6147), StringComparison.OrdinalIgnoreCase));
+			// The third argument is false only when arguments start with the StringTable.Get(6147)
+			// prefix. Once connected, Adb.Close() runs on every path before returning.
+			bool connected = Adb.Open(this, true, !arguments.StartsWith(StringTable.Get(6147), StringComparison.OrdinalIgnoreCase));
 
 			if (!connected) {
 				return result;
 			}
 
 			// This argument counts as success without sending anything.
-			if (string.Equals(arguments, GD.I(5741), StringComparison.OrdinalIgnoreCase)) {
+			if (string.Equals(arguments, StringTable.Get(5741), StringComparison.OrdinalIgnoreCase)) {
 				result = true;
-			} else if (ar.Z(arguments)) {
-				RC output = ar.ce(collectOutput);
-				WriteOutput(output);
-				result = output.bg == SC.I;
+			} else if (Adb.Send(arguments)) {
+				AdbResponse output = Adb.ReadResponse(collectOutput);
+				WriteResponse(output);
+				result = output.Status == ResponseStatus.Okay;
 			}
 
-			ar.I();
+			Adb.Close();
 			return result;
 		}
 
 		private bool TestConnection(string arguments) {
 			bool result = false;
-			bool connected = ar.I(this, true, false);
+			bool connected = Adb.Open(this, true, false);
 
 			if (!connected) {
 				return result;
 			}
 
 			result = true;
-			ar.I();
+			Adb.Close();
 
 			return result;
 		}
 
-		private bool Reset(string arguments) {
-			return ar.ch();
+		private bool KillServer(string arguments) {
+			return Adb.KillServer();
 		}
 
 		/// <summary>
-		/// Any failure, including a failed connect, falls back to Reset and then a connection test.
-		/// Output text equal to GD.I(231) also counts as success.
+		/// Any failure, including a failed connect, falls back to KillServer and then a connection
+		/// test. Output text equal to StringTable.Get(231) also counts as success.
 		/// </summary>
 		private bool RunShellWithFallback(string arguments) {
 			bool result = false;
-			bool connected = ar.I(this, true, !arguments.StartsWith(GD.I(6147), StringComparison.OrdinalIgnoreCase));
+			bool connected = Adb.Open(this, true, !arguments.StartsWith(StringTable.Get(6147), StringComparison.OrdinalIgnoreCase));
 
 			if (connected) {
-				if (string.Equals(arguments, GD.I(5741), StringComparison.OrdinalIgnoreCase)) {
+				if (string.Equals(arguments, StringTable.Get(5741), StringComparison.OrdinalIgnoreCase)) {
 					result = true;
-				} else if (ar.Z(arguments)) {
-					RC output = ar.ce(collectOutput);
-					WriteOutput(output);
-					result = output.bg == SC.I || string.Equals(output.I, GD.I(231), StringComparison.OrdinalIgnoreCase);
+				} else if (Adb.Send(arguments)) {
+					AdbResponse output = Adb.ReadResponse(collectOutput);
+					WriteResponse(output);
+					result = output.Status == ResponseStatus.Okay || string.Equals(output.Text, StringTable.Get(231), StringComparison.OrdinalIgnoreCase);
 				}
 
-				ar.I();
+				Adb.Close();
 			}
 
-			if (!result && Reset(GD.I(4307))) {
-				result = TestConnection(GD.I(5741));
+			if (!result && KillServer(StringTable.Get(4307))) {
+				result = TestConnection(StringTable.Get(5741));
 			}
 
 			return result;
 		}
 
 		/// <summary>
-		/// Lines go to EB as they arrive instead of being collected. The result is whatever the
-		/// streaming call returns.
+		/// Lines go to WriteOutput as they arrive instead of being collected. The result is
+		/// whatever the streaming call returns.
 		/// </summary>
 		private bool StreamShell(string arguments) {
 			bool result = false;
-			bool connected = ar.I(this, true, !arguments.StartsWith(GD.I(6147), StringComparison.OrdinalIgnoreCase));
+			bool connected = Adb.Open(this, true, !arguments.StartsWith(StringTable.Get(6147), StringComparison.OrdinalIgnoreCase));
 
 			if (connected) {
-				if (ar.Z(arguments)) {
-					result = ar.I(new OutputLineHandler(base.EB));
+				if (Adb.Send(arguments)) {
+					result = Adb.ReadLines(new OutputLineHandler(base.WriteOutput));
 				}
 
-				ar.I();
+				Adb.Close();
 			}
 
 			return result;
 		}
 
 		/// <summary>
-		/// Both source and target are required, and it returns false without either. firstFlag
-		/// picks YB over XB. The result is what base.KE returns.
+		/// Both source and destination are required, and it returns false without either. isPush
+		/// picks PushFileTask over PullFileTask. The result is what base.ExecuteTask returns.
 		/// </summary>
-		private bool Install(string arguments) {
+		private bool TransferFile(string arguments) {
 			bool result = false;
-			bool firstFlag; bool secondFlag; bool thirdFlag;
-			string source; string target;
-			WB.UF(this.parts, out source, out target, out firstFlag, out secondFlag, out thirdFlag);
+			bool isPush; bool quiet; bool preserveTimestamps;
+			string source; string destination;
+			FileTransferParser.Parse(this.parts, out source, out destination, out isPush, out quiet, out preserveTimestamps);
 
 			if (string.IsNullOrEmpty(source)) {
 				return result;
 			}
-			if (string.IsNullOrEmpty(target)) {
+			if (string.IsNullOrEmpty(destination)) {
 				return result;
 			}
 
-			if (firstFlag) {
-				result = base.KE(new YB(this.BB, source, target, thirdFlag, null, null));
+			if (isPush) {
+				result = base.ExecuteTask(new PushFileTask(this.ConnectionId, source, destination, preserveTimestamps, null, null));
 			} else {
-				result = base.KE(new XB(this.BB, source, target, thirdFlag, null, null));
+				result = base.ExecuteTask(new PullFileTask(this.ConnectionId, source, destination, preserveTimestamps, null, null));
 			}
 
 			return result;
 		}
 
-		private bool Transfer(string arguments) {
+		private bool InstallPackage(string arguments) {
 			bool result = false;
 
-			string path; HC direction; IC options;
-			FC.UF(this.parts, out path, out direction, out options);
+			string packagePath; InstallLocation location; InstallFlags flags;
+			InstallApplicationTask.ParseArguments(this.parts, out packagePath, out location, out flags);
 
 			// Without a path nothing is queued and the result is false.
-			if (string.IsNullOrEmpty(path)) {
+			if (string.IsNullOrEmpty(packagePath)) {
 				return result;
 			}
 
-			result = base.KE(new FC(this.BB, new LYJ(path), direction, options, null, null));
+			result = base.ExecuteTask(new InstallApplicationTask(this.ConnectionId, new AndroidPackage(packagePath), location, flags, null, null));
 
 			return result;
 		}
@@ -348,26 +348,26 @@ namespace DeviceCommands {
 		// Manages the call of a shell command. 
 		private bool RunShellWithResult(string arguments) {
 			bool result = false;
-			bool connected = ar.I(this, true, !arguments.StartsWith(GD.I(6147), StringComparison.OrdinalIgnoreCase));
+			bool connected = Adb.Open(this, true, !arguments.StartsWith(StringTable.Get(6147), StringComparison.OrdinalIgnoreCase));
 
 			if (connected) {
-				if (ar.Z(arguments)) {
-					RC output = ar.ce(collectOutput);
-					WriteOutput(output);
-					// Success needs the SC.I status and output starting with one of two prefixes,
+				if (Adb.Send(arguments)) {
+					AdbResponse output = Adb.ReadResponse(collectOutput);
+					WriteResponse(output);
+					// Success needs the Okay status and output starting with one of two prefixes,
 					// compared ignoring case. Null output gives false.
-					result = output.bg == SC.I && ((output.I != null) && (output.I.StartsWith(GD.I(6156), StringComparison.OrdinalIgnoreCase) || output.I.StartsWith(GD.I(6181), StringComparison.OrdinalIgnoreCase)));
+					result = output.Status == ResponseStatus.Okay && ((output.Text != null) && (output.Text.StartsWith(StringTable.Get(6156), StringComparison.OrdinalIgnoreCase) || output.Text.StartsWith(StringTable.Get(6181), StringComparison.OrdinalIgnoreCase)));
 				}
 
-				ar.I();
+				Adb.Close();
 			}
 
 			return result;
 		}
 
 		/// <summary>
-		/// Polls every 250 ms until QB is set or the task completes, reporting status through EB.
-		/// The return value is UF, which becomes true after any SC.I status.
+		/// Polls every 250 ms until the task is canceled or completes, reporting status through
+		/// WriteOutput. The return value is Success, which becomes true after any Okay status.
 		/// </summary>
 		private bool Monitor(string arguments) {
 			bool firstAttempt = true;
@@ -376,35 +376,35 @@ namespace DeviceCommands {
 			bool skippedStart = false;
 			bool canRetry = true;
 
-			base.UF = false;
+			base.Success = false;
 
 			Stopwatch timer = Stopwatch.StartNew();
 
-			while ((!base.QB) && (!base.IsCompleted)) {
-				ar.cl();
+			while ((!base.IsCanceled) && (!base.IsCompleted)) {
+				Adb.Reset();
 				// Rebuilt on every pass. firstAttempt is true only for the first connect.
-				arguments = WithSerial(GD.I(5313));
+				arguments = WithSerial(StringTable.Get(5313));
 
-				bool connected = ar.I(this, firstAttempt, !arguments.StartsWith(GD.I(6147), StringComparison.OrdinalIgnoreCase));
+				bool connected = Adb.Open(this, firstAttempt, !arguments.StartsWith(StringTable.Get(6147), StringComparison.OrdinalIgnoreCase));
 
 				if (!connected) {
 					break;
 				} else {
 					firstAttempt = false;
 
-					if (ar.Z(arguments)) {
-						RC output = ar.ce(collectOutput);
+					if (Adb.Send(arguments)) {
+						AdbResponse output = Adb.ReadResponse(collectOutput);
 
-						switch (output.bg) {
-							case SC.I:
-								base.UF = true;
+						switch (output.Status) {
+							case ResponseStatus.Okay:
+								base.Success = true;
 								break;
-							case SC.BB:
-							case SC.CB:
-							case SC.DB:
+							case ResponseStatus.Offline:
+							case ResponseStatus.NotFound:
+							case ResponseStatus.Unauthorized:
 								if (canRetry) {
 									canRetry = false;
-									AC.cc(this);
+									DeviceState.Restart(this);
 									// Only one retry per run. continue skips the 250 ms wait, so
 									// the retry starts at once.
 									continue;
@@ -412,34 +412,35 @@ namespace DeviceCommands {
 								break;
 						}
 
-						string status = output.I;
+						string status = output.Text;
 
-						bool isDefault = string.Equals(status, GD.I(2063), StringComparison.OrdinalIgnoreCase);
-						bool isAlternate = string.Equals(status, GD.I(2031), StringComparison.OrdinalIgnoreCase);
+						bool isDefault = string.Equals(status, StringTable.Get(2063), StringComparison.OrdinalIgnoreCase);
+						bool isAlternate = string.Equals(status, StringTable.Get(2031), StringComparison.OrdinalIgnoreCase);
 
 						if (isDefault || isAlternate) {
-							status = AC.I(this, this.BB);
+							status = DeviceState.Query(this, this.ConnectionId);
 						}
 
-						// A changed status restarts the 20-second timer. The first GD.I(1881)
-						// status is swallowed once and leaves lastStatus unchanged.
+						// A changed status restarts the 20-second timer. The first
+						// StringTable.Get(1881) status is swallowed once and leaves lastStatus
+						// unchanged.
 						if (!string.Equals(status, lastStatus)) {
 							timer = Stopwatch.StartNew();
 
-							if (!skippedStart && status == GD.I(1881)) {
+							if (!skippedStart && status == StringTable.Get(1881)) {
 								skippedStart = true;
 							} else {
 								lastStatus = status;
 
-								// An empty status is shown as GD.I(2063), but lastStatus keeps the
-								// empty value.
+								// An empty status is shown as StringTable.Get(2063), but lastStatus
+								// keeps the empty value.
 								if (string.IsNullOrEmpty(status)) {
-									status = GD.I(2063);
+									status = StringTable.Get(2063);
 								}
 
-								string message = string.Format(GD.I(6222), status);
+								string message = string.Format(StringTable.Get(6222), status);
 
-								base.EB(message);
+								base.WriteOutput(message);
 							}
 						} else if (timer.Elapsed.TotalSeconds >= 20) {
 							lastStatus = status;
@@ -447,24 +448,24 @@ namespace DeviceCommands {
 
 							if (string.IsNullOrEmpty(status)) {
 								if (isAlternate) {
-									status = GD.I(2031);
+									status = StringTable.Get(2031);
 								}
 							}
 
 							if (string.IsNullOrEmpty(status)) {
-								status = GD.I(2063);
+								status = StringTable.Get(2063);
 							}
 
-							string message = string.Format(GD.I(6222), status);
+							string message = string.Format(StringTable.Get(6222), status);
 
-							base.EB(message);
+							base.WriteOutput(message);
 						}
 					}
 				}
-				base.QE(250);
+				base.Sleep(250);
 			}
 
-			return base.UF;
+			return base.Success;
 		}
 
 		/// <summary>
@@ -474,7 +475,7 @@ namespace DeviceCommands {
 		private string BuildArguments(string[] parts) {
 			StringBuilder builder = new StringBuilder();
 
-			builder.Append(GD.I(6243));
+			builder.Append(StringTable.Get(6243));
 			builder.Append(' ');
 
 			for (int index = 0; index < parts.Length; index++) {
@@ -493,7 +494,7 @@ namespace DeviceCommands {
 		/// </summary>
 		private string BuildCommand(string verb, string[] parts) {
 			StringBuilder builder = new StringBuilder();
-			builder.AppendFormat(GD.I(5879), verb, parts[1]);
+			builder.AppendFormat(StringTable.Get(5879), verb, parts[1]);
 			builder.Append(' ');
 
 			for (int index = 2; index < parts.Length; index++) {
@@ -512,28 +513,29 @@ namespace DeviceCommands {
 		}
 
 		/// <summary>
-		/// A null or empty serial uses the GD.I(6299) prefix instead of formatting in the serial.
+		/// A null or empty serial uses the StringTable.Get(6299) prefix instead of formatting in
+		/// the serial.
 		/// </summary>
 		private string WithSerial(string arguments) {
-			string serial = this.BB;
+			string serial = this.ConnectionId;
 
 			if (!string.IsNullOrEmpty(serial)) {
-				return string.Format(GD.I(6260), serial, arguments);
+				return string.Format(StringTable.Get(6260), serial, arguments);
 			}
 
-			return GD.I(6299) + arguments;
+			return StringTable.Get(6299) + arguments;
 		}
 
 		/// <summary>
-		/// Stops early once WE turns false. Null or empty output sends no lines.
+		/// Stops early once IsRunning turns false. Null or empty output sends no lines.
 		/// </summary>
-		private void WriteOutput(RC output) {
-			if (!string.IsNullOrEmpty(output.I)) {
-				using (StringReader reader = new StringReader(output.I)) {
+		private void WriteResponse(AdbResponse output) {
+			if (!string.IsNullOrEmpty(output.Text)) {
+				using (StringReader reader = new StringReader(output.Text)) {
 					string line;
 
-					while (base.WE && (line = reader.ReadLine()) != null) {
-						base.EB(line);
+					while (base.IsRunning && (line = reader.ReadLine()) != null) {
+						base.WriteOutput(line);
 					}
 				}
 			}
@@ -544,11 +546,11 @@ namespace DeviceCommands {
 			Shell,
 			Monitor,
 			Stream,
-			Install,
-			Transfer,
+			FileTransfer,
+			Package,
 			ShellWithFallback,
 			Connect,
-			Reset,
+			KillServer,
 			ResultCheck
 		}
 	}

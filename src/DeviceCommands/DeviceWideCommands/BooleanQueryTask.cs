@@ -1,21 +1,23 @@
 namespace DeviceCommands.DeviceWideCommands {
 	using Tasks;
+	using ZALRELIN.Device;
 
-	internal class BooleanQueryTask : MC {
+	internal class BooleanQueryTask : AdbCommandTask {
 
-		private static readonly TMK registry = new KNK();
+		private static readonly ILogPrinter printers = new ConsoleLogPrinter();
 
-		public BooleanQueryTask(string serial, BKK callback, object state)
-			: base(null, GD.I(6315), serial, callback, state) {
-			bool registered = BooleanQueryTask.registry.BB(this);
+		public BooleanQueryTask(string serial, SyncCompletedHandler callback, object state)
+			: base(null, StringTable.Get(6315), serial, callback, state) {
+			BooleanQueryTask.printers.Dispatch(this);
 		}
 
-		protected override void EB(KMK result) {
-			base.EB(result);
+		protected override void OnReadOutput(AsyncTaskReadLineEventArgs e) {
+			base.OnReadOutput(e);
 
-			// UF is true only when result.I exactly equals GD.I(6310), case-sensitive.
-			base.UF = result.I == GD.I(6310);
-			base.UE(base.UF);
+			// Success is true only when e.Result exactly equals StringTable.Get(6310),
+			// case-sensitive.
+			base.Success = e.Result == StringTable.Get(6310);
+			base.SetCompleted(base.Success);
 		}
 	}
 }

@@ -3,10 +3,10 @@ namespace DeviceCommands {
 	/// <summary>
 	/// Values run from 0 to 3 in declaration order.
 	/// </summary>
-	public enum LC {
-		I,
-		Z,
-		AB,
-		BB
+	public enum ConnectionState {
+		Unknown,
+		Offline,
+		Online,
+		Unauthorized
 	}
 }

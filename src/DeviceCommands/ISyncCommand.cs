@@ -1,10 +1,10 @@
 namespace DeviceCommands {
 
-	public interface OC {
+	public interface ISyncCommand {
 
 		/// <summary>
 		/// Implementers must provide both a getter and a setter.
 		/// </summary>
-		string BB { get; set; }
+		string RemoteFilePath { get; set; }
 	}
 }

@@ -2,9 +2,9 @@ namespace DeviceCommands {
 	/// <summary>
 	/// Members take default values 0, 1 and 2.
 	/// </summary>
-	public enum CC {
-		I,
-		Z,
-		AB
+	public enum TransferDirection {
+		None,
+		Push,
+		Pull
 	}
 }

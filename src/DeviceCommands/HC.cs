@@ -1,8 +1,0 @@
-namespace DeviceCommands {
-	public enum HC {
-		I = -1,
-		Z,
-		AB,
-		BB
-	}
-}

@@ -1,0 +1,8 @@
+namespace DeviceCommands {
+	public enum InstallLocation {
+		Unspecified = -1,
+		Auto,
+		Internal,
+		External
+	}
+}

@@ -1,0 +1,11 @@
+namespace DeviceCommands {
+
+	public enum ResponseStatus {
+		Okay,
+		Failed,
+		Timeout,
+		Offline,
+		NotFound,
+		Unauthorized
+	}
+}
