@@ -1,62 +1,64 @@
 #define TRACE
 using System;
 using System.Diagnostics;
+using AdbHelper;
 using ZALRELIN.Device;
-namespace A
+using ZALRELIN.Device.Android;
+namespace AdbClient
 {
     /// <summary>
-    /// Runs one external command and reports its result. An empty target reports the base state
-    /// without running anything.
+    /// Uninstalls one package from the device named by target and reports the result. An empty
+    /// target reports the base state without running anything.
     /// </summary>
-    public class KW : BMN
+    public class AppUninstallTask : BMN
     {
         private string target;
         private string argument;
-        private IW mode;
-        public KW(string target, string argument, IW mode, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
+        private AndroidAppUninstallOptions mode;
+        public AppUninstallTask(string target, string argument, AndroidAppUninstallOptions mode, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
             : base(completed, userState)
         {
             this.target = target;
             this.argument = argument;
             this.mode = mode;
         }
-        protected override bool I(object state)
+        protected override bool OnWork(object state)
         {
             if (!string.IsNullOrEmpty(target))
             {
                 try
                 {
-                    var command = new LL(target, argument, mode, null, QB.I);
-                    return base.NB((XJN)command, (string)null, (IAN)0, 1d);
+                    var command = new UnInstallExecutionTask(target, argument, mode, null, null);
+                    return base.ExecuteTask((AsyncTask)command, (string)null, (IAN)0, 1d);
                 }
-                catch (BL exception)
+                catch (AdbDeviceOfflineException exception)
                 {
-                    IL((PRN)2, (System.Exception)exception);
+                    DoComplete((PRN)2, exception);
                 }
             }
 
             return base.EV;
         }
-        protected void IL(PRN result)
+        protected void OnCompleted(PRN result)
         {
-            IL(result, IB.I);
+            DoComplete(result, null);
         }
-        private void IL(PRN result, System.Exception error)
+        private void DoComplete(PRN result, System.Exception error)
         {
             base.YV(result == (PRN)1, error);
         }
     }
     /// <summary>
-    /// Installs a package object on a device. Returns false when the package reports SL as false or
-    /// has a JL of zero.
+    /// Installs a package object on a device. Returns false when the package reports Exists as
+    /// false or has a Length of zero.
     /// </summary>
-    public class FW : BMN
+    public class AppInstallTask : BMN
     {
         private string serial;
-        private XW installLocation;
-        private NW installOptions;
-        private KDN package;
-        internal FW(string serial, KDN package, XW location, NW options, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
+        private AndroidAppInstallMedia installLocation;
+        private AndroidAppInstallOptions installOptions;
+        private IStreamSource package;
+        internal AppInstallTask(string serial, IStreamSource package, AndroidAppInstallMedia location, AndroidAppInstallOptions options, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
             : base(completed, userState)
         {
             installOptions = options;
@@ -64,12 +66,12 @@ namespace A
             installLocation = location;
             this.serial = serial;
         }
-        protected override bool I(object state)
+        protected override bool OnWork(object state)
         {
-            JKN.I(AQ.I(NQ.I(5043), IDN.I(package)), (MKN)4);
+            JKN.I(StringTable.Get(5043) + IDN.I(package), (MKN)4);
             if (serial != null)
             {
-                if (!((YUX)package).SL || ((EUX)package).JL == 0L)
+                if (!package.Exists || package.Length == 0L)
                 {
                     return false;
                 }
@@ -77,53 +79,53 @@ namespace A
                 var errorText = new System.Text.StringBuilder();
                 var output = string.Empty;
                 // The body ends in return on every path, so the loop makes at most one attempt.
-                while (!base.ZL)
+                while (!base.IsCancelled)
                 {
                     errorText.Length = 0;
-                    var command = new PW(serial, package, installLocation, installOptions, null, QB.I);
-                    if (base.NB((XJN)command, (string)null, (IAN)0, 1d))
+                    var command = new InstallExecutionTask(serial, package, installLocation, installOptions, null, null);
+                    if (base.ExecuteTask((AsyncTask)command, (string)null, (IAN)0, 1d))
                     {
                         return true;
                     }
 
-                    output = JQ.I(BB.I((object)((KMN)command).QL), Environment.NewLine, ((KMN)command).WL);
-                    Trace.WriteLine(AQ.I(NQ.I(5078), output));
+                    output = (((KMN)command).Result as string) + Environment.NewLine + ((KMN)command).ErrorText;
+                    Trace.WriteLine(StringTable.Get(5078) + output);
                     if (output != null)
                     {
                         // Output is trimmed and lowercased before matching, so each marker check
                         // is a lowercase substring test. The checks go in priority order, and each
-                        // matched marker sets WL and TW.
+                        // matched marker sets ErrorText and ErrorCode.
                         output = output.Trim().ToLower();
-                        if (output.Contains(NQ.I(169)))
+                        if (output.Contains(StringTable.Get(169)))
                         {
-                            WL = NQ.I(169);
-                            TW = 2;
+                            ErrorText = StringTable.Get(169);
+                            ErrorCode = 2;
                             return false;
                         }
-                        else if (output.Contains(NQ.I(198)))
+                        else if (output.Contains(StringTable.Get(198)))
                         {
-                            WL = NQ.I(198);
-                            TW = 3;
+                            ErrorText = StringTable.Get(198);
+                            ErrorCode = 3;
                             return false;
                         }
-                        else if (output.Contains(NQ.I(3840)))
+                        else if (output.Contains(StringTable.Get(3840)))
                         {
-                            WL = NQ.I(5113);
+                            ErrorText = StringTable.Get(5113);
                             return false;
                         }
-                        else if (output.Contains(NQ.I(3752)))
+                        else if (output.Contains(StringTable.Get(3752)))
                         {
                             // An output with the outer marker but neither inner marker still
-                            // returns false, leaving WL and TW unchanged.
-                            if (output.Contains(NQ.I(5146)))
+                            // returns false, leaving ErrorText and ErrorCode unchanged.
+                            if (output.Contains(StringTable.Get(5146)))
                             {
-                                WL = NQ.I(5146);
-                                TW = 30;
+                                ErrorText = StringTable.Get(5146);
+                                ErrorCode = 30;
                             }
-                            else if (output.Contains(NQ.I(5181)))
+                            else if (output.Contains(StringTable.Get(5181)))
                             {
-                                WL = NQ.I(5228);
-                                TW = 8;
+                                ErrorText = StringTable.Get(5228);
+                                ErrorCode = 8;
                             }
 
                             return false;
@@ -133,7 +135,7 @@ namespace A
                             output = errorText.ToString();
                             break;
                         }
-                        else if (!output.Contains(NQ.I(4729)))
+                        else if (!output.Contains(StringTable.Get(4729)))
                         {
                             output = string.Empty;
                         }
@@ -147,9 +149,9 @@ namespace A
         }
         private void OnReadLine(object sender, ZALRELIN.Device.AsyncTaskReadLineEventArgs e)
         {
-            if (CQ.I(e.Result.Trim(), NQ.I(5281)))
+            if (e.Result.Trim() == StringTable.Get(5281))
             {
-                DL();
+                Cancel();
             }
         }
     }
@@ -157,13 +159,13 @@ namespace A
     /// Installs an APK by path through the package-manager command. Success comes from the
     /// command's output, not only from whether it ran.
     /// </summary>
-    public class CW : BMN
+    public class AppMovePlaceTask : BMN
     {
         private string serial;
-        private XW installLocation;
-        private NW installOptions;
+        private AndroidAppInstallMedia installLocation;
+        private AndroidAppInstallOptions installOptions;
         private string apkPath;
-        internal CW(string serial, string apkPath, XW location, NW options, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
+        internal AppMovePlaceTask(string serial, string apkPath, AndroidAppInstallMedia location, AndroidAppInstallOptions options, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
             : base(completed, userState)
         {
             installOptions = options;
@@ -171,47 +173,47 @@ namespace A
             installLocation = location;
             this.serial = serial;
         }
-        protected override bool I(object state)
+        protected override bool OnWork(object state)
         {
             bool succeeded = false;
             var errorText = new System.Text.StringBuilder();
             var output = string.Empty;
-            var command = new SW(serial, apkPath, installLocation, installOptions, null, QB.I);
-            if (base.NB((YMN)command))
+            var command = new MovePlaceExecutionTask(serial, apkPath, installLocation, installOptions, null, null);
+            if (base.ExecuteTask((YMN)command))
             {
-                output = JQ.I(BB.I((object)((KMN)command).QL), Environment.NewLine, ((KMN)command).WL);
-                Trace.WriteLine(AQ.I(NQ.I(5326), output));
+                output = (((KMN)command).Result as string) + Environment.NewLine + ((KMN)command).ErrorText;
+                Trace.WriteLine(StringTable.Get(5326) + output);
                 if (output != null)
                 {
                     output = output.ToLower();
                     // This marker aborts with an exception, which the caller turns into a failed
                     // result.
-                    if (output.Contains(NQ.I(169)))
+                    if (output.Contains(StringTable.Get(169)))
                     {
-                        throw new BL();
+                        throw new AdbDeviceOfflineException();
                     }
-                    else if (output.Contains(NQ.I(231)))
+                    else if (output.Contains(StringTable.Get(231)))
                     {
                         succeeded = true;
                     }
 
-                    var separators = RQ.I(1);
+                    var separators = new string[1];
                     separators[0] = Environment.NewLine;
                     var lines = output.Split(separators, StringSplitOptions.RemoveEmptyEntries);
                     string line;
                     var index = 0;
-                    while (index < (int)MQ.I(lines))
+                    while (index < lines.Length)
                     {
                         line = lines[index];
                         // Only the first failure line is extracted, taking the bracketed code
                         // without its brackets.
-                        if (line.StartsWith(NQ.I(246)))
+                        if (line.StartsWith(StringTable.Get(246)))
                         {
-                            var remainder = line.Substring(NQ.I(246).Length);
-                            var trimStart = IQ.I(1);
+                            var remainder = line.Substring(StringTable.Get(246).Length);
+                            var trimStart = new char[1];
                             trimStart[0] = '[';
                             var trimmed = remainder.TrimStart(trimStart);
-                            var trimEnd = IQ.I(1);
+                            var trimEnd = new char[1];
                             trimEnd[0] = ']';
                             errorText.Append(trimmed.TrimEnd(trimEnd));
                             break;

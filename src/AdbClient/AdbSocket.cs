@@ -5,10 +5,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using A;
-namespace A
+using AdbHelper;
+using ZALRELIN.Configuration;
+using ZALRELIN.Device;
+using ZALRELIN.Device.Android;
+namespace AdbClient
 {
-    internal class TW : IDisposable
+    internal class AdbSocket : IDisposable
     {
         /// <summary>
         /// Servers reporting a version below 31 are asked to restart and the version is checked
@@ -20,49 +23,49 @@ namespace A
         /// <summary>
         /// Last server version seen, shared by all instances.
         /// </summary>
-        internal static int ay;
+        internal static int serverVersion;
         private Socket socket;
         private string serial;
         private bool cancelled;
         private bool ready;
         private NetworkStream stream;
         private StringBuilder log;
-        private GW lastResponse;
+        private AdbResponse lastResponse;
         private IPEndPoint endPoint = new IPEndPoint(IPAddress.Loopback, 5037);
         private Encoding encoding = defaultEncoding;
-        public TW(string serial)
+        public AdbSocket(string serial)
         {
             this.serial = serial;
             log = new StringBuilder();
         }
-        public TW(string serial, IPEndPoint endPoint) : this(serial)
+        public AdbSocket(string serial, IPEndPoint endPoint) : this(serial)
         {
             this.endPoint = endPoint;
         }
-        ~TW()
+        ~AdbSocket()
         {
-            this.I(false);
+            this.Dispose(false);
         }
         public void Dispose()
         {
-            this.I(true);
-            System.GC.SuppressFinalize((object)this);
+            this.Dispose(true);
+            System.GC.SuppressFinalize(this);
         }
         /// <summary>
         /// Both dispose paths only close the socket and stream. No other state is released.
         /// </summary>
-        public void I(bool disposing)
+        public void Dispose(bool disposing)
         {
-            this.I();
+            this.Close();
         }
-        public void I()
+        public void Close()
         {
             // Fields are cleared before closing, so repeated calls, and calls from the finalizer,
             // don't close the same object twice.
             var currentSocket = socket;
             if (currentSocket != null)
             {
-                socket = XB.I;
+                socket = null;
                 try
                 {
                     currentSocket.Close();
@@ -75,16 +78,16 @@ namespace A
             var currentStream = stream;
             if (currentStream != null)
             {
-                stream = NB.I;
+                stream = null;
                 currentStream.Close();
             }
         }
-        public void Z()
+        public void Cancel()
         {
             // Once set, cancelled is never cleared. Every later send or read on this instance
             // returns early.
             cancelled = true;
-            this.I();
+            this.Close();
         }
         private bool Connect()
         {
@@ -92,7 +95,7 @@ namespace A
             {
                 // Any previous connection is closed first. The server serves one request per
                 // connection, so each new request reconnects.
-                this.I();
+                this.Close();
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socket.Connect((EndPoint)endPoint);
                 stream = new NetworkStream(socket);
@@ -100,15 +103,15 @@ namespace A
             }
             catch (SocketException exception)
             {
-                JKN.Z(NQ.I(3840), (Exception)exception);
+                JKN.Z(StringTable.Get(3840), (Exception)exception);
                 throw;
             }
         }
-        public void I(string text, bool outgoing)
+        public void TraceTraffic(string text, bool outgoing)
         {
             bool enabled;
             MKN level;
-            if (OZW.Z.DL.WL)
+            if (AdbConfiguration.Current.DL.WL)
             {
                 enabled = true;
                 level = (MKN)1;
@@ -123,20 +126,20 @@ namespace A
             // of the trace.
             if (enabled && ready)
             {
-                JKN.Z(NQ.I(3889), level);
+                JKN.Z(StringTable.Get(3889), level);
                 if (outgoing)
                 {
-                    JKN.Z(NQ.I(3898), level);
+                    JKN.Z(StringTable.Get(3898), level);
                 }
                 else
                 {
-                    JKN.Z(NQ.I(3903), level);
+                    JKN.Z(StringTable.Get(3903), level);
                 }
 
                 JKN.I(text, level);
             }
         }
-        public void I(string message)
+        public void WriteLog(string message)
         {
             log.AppendLine(message);
             JKN.I(message, (MKN)17);
@@ -146,12 +149,12 @@ namespace A
         /// check, the version query uses its own connection, which is then closed and reopened for
         /// the real request.
         /// </summary>
-        public bool I(GJN owner, bool checkVersion, bool selectDevice)
+        public bool Open(IAsyncTaskExecution owner, bool checkVersion, bool selectDevice)
         {
             var connected = false;
             ready = false;
             var firstAttempt = true;
-            while (!cancelled && ((owner == null || !((XJN)owner).ZL) && !connected))
+            while (!cancelled && ((owner == null || !owner.IsCancelled) && !connected))
             {
                 try
                 {
@@ -159,16 +162,16 @@ namespace A
                     {
                         if (checkVersion)
                         {
-                            GW response = SendAndRead(NQ.I(3908), true);
-                            this.I();
+                            AdbResponse response = SendAndRead(StringTable.Get(3908), true);
+                            this.Close();
                             // The version reply is a hex payload. For example, "001f" parses to
                             // 31.
-                            if ((int)response.bi == 0)
+                            if ((int)response.Status == 0)
                             {
                                 int version;
-                                if (int.TryParse(response.I, NumberStyles.HexNumber, (IFormatProvider)CultureInfo.InvariantCulture, out version))
+                                if (int.TryParse(response.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out version))
                                 {
-                                    ay = version;
+                                    serverVersion = version;
                                     if (version >= minimumServerVersion)
                                     {
                                         ready = connected = Connect();
@@ -179,11 +182,11 @@ namespace A
                                     }
                                     else
                                     {
-                                        JKN.I(NQ.I(3933), (MKN)1);
+                                        JKN.I(StringTable.Get(3933), (MKN)1);
                                         // A server below the minimum is asked to restart, then the
                                         // loop waits one second and retries. If no restart command
                                         // is accepted, the method gives up.
-                                        if (cj())
+                                        if (KillServer())
                                         {
                                             if (owner != null)
                                             {
@@ -202,8 +205,8 @@ namespace A
                                 }
                                 else
                                 {
-                                    JKN.I(NQ.I(4010), (MKN)1);
-                                    if (cj())
+                                    JKN.I(StringTable.Get(4010), (MKN)1);
+                                    if (KillServer())
                                     {
                                         if (owner != null)
                                         {
@@ -236,16 +239,16 @@ namespace A
                 }
                 catch (SocketException exception)
                 {
-                    var message = AQ.I(NQ.I(4087), exception.Message);
-                    this.I(message);
-                    JKN.I(string.Format(NQ.I(4138), endPoint.Port), (MKN)1);
+                    var message = StringTable.Get(4087) + exception.Message;
+                    this.WriteLog(message);
+                    JKN.I(string.Format(StringTable.Get(4138), endPoint.Port), (MKN)1);
                     // Only the first socket failure triggers a server start and a two-second wait.
                     // A second failure ends the loop with connected still false.
                     if (firstAttempt)
                     {
                         BW.Z();
                         firstAttempt = false;
-                        TW.Z(owner);
+                        AdbSocket.StartServer(owner);
                         if (owner != null)
                         {
                             owner.TB(2000);
@@ -268,9 +271,9 @@ namespace A
                 // and the result becomes false.
                 if (selectDevice)
                 {
-                    if (!this.DL())
+                    if (!this.SelectDevice())
                     {
-                        this.I();
+                        this.Close();
                         connected = false;
                     }
                 }
@@ -278,9 +281,9 @@ namespace A
 
             return connected;
         }
-        public static bool Z(GJN owner)
+        public static bool StartServer(IAsyncTaskExecution owner)
         {
-            var adbPath = OZW.Z.Z.XL;
+            var adbPath = AdbConfiguration.Current.Tools.AdbPath;
             var adbFile = new FileInfo(adbPath);
             if (!adbFile.Exists)
             {
@@ -289,29 +292,28 @@ namespace A
                 adbPath = adbFile.Name;
             }
 
-            var started = TW.I(owner, adbPath);
-            return started;
+            return AdbSocket.StartServer(owner, adbPath);
         }
-        public static bool I(GJN owner, string adbPath)
+        public static bool StartServer(IAsyncTaskExecution owner, string adbPath)
         {
-            var startServer = new VQ(adbPath, null, QB.I);
+            var startServer = new VQ(adbPath, null, null);
             var started = false;
             if (owner == null)
             {
-                started = ((YMN)startServer).PL();
+                started = ((YMN)startServer).Run();
             }
             else
             {
-                started = owner.NB((XJN)startServer);
+                started = owner.ExecuteTask((AsyncTask)startServer);
             }
 
             if (started)
             {
-                JKN.I(NQ.I(4237), (MKN)1);
+                JKN.I(StringTable.Get(4237), (MKN)1);
             }
             else
             {
-                JKN.I(NQ.I(4296), (MKN)17);
+                JKN.I(StringTable.Get(4296), (MKN)17);
             }
 
             return started;
@@ -319,20 +321,20 @@ namespace A
         /// <summary>
         /// Tries each restart command in order and stops at the first the server accepts.
         /// </summary>
-        public bool cj()
+        public bool KillServer()
         {
             var succeeded = false;
-            var commands = RQ.I(7);
-            commands[0] = NQ.I(4349);
-            commands[1] = NQ.I(4368);
-            commands[2] = NQ.I(4395);
-            commands[3] = NQ.I(4422);
-            commands[4] = NQ.I(4449);
-            commands[5] = NQ.I(4470);
-            commands[6] = NQ.I(4489);
+            var commands = new string[7];
+            commands[0] = StringTable.Get(4349);
+            commands[1] = StringTable.Get(4368);
+            commands[2] = StringTable.Get(4395);
+            commands[3] = StringTable.Get(4422);
+            commands[4] = StringTable.Get(4449);
+            commands[5] = StringTable.Get(4470);
+            commands[6] = StringTable.Get(4489);
             string command;
             var index = 0;
-            while (index < (int)MQ.I(commands))
+            while (index < commands.Length)
             {
                 command = commands[index];
                 succeeded = TrySendCommand(command);
@@ -351,11 +353,11 @@ namespace A
             var succeeded = false;
             if (Connect())
             {
-                if (this.Z(command))
+                if (this.Send(command))
                 {
                     try
                     {
-                        succeeded = cg(false).bi == YW.I;
+                        succeeded = ReadResponse(false).Status == YW.I;
                     }
                     catch (IOException)
                     {
@@ -365,12 +367,12 @@ namespace A
                     }
                 }
 
-                this.I();
+                this.Close();
             }
 
             return succeeded;
         }
-        public bool DL()
+        public bool SelectDevice()
         {
             var selected = false;
             string command;
@@ -378,31 +380,30 @@ namespace A
             // sent.
             if (!String.IsNullOrEmpty(serial))
             {
-                command = String.Format(NQ.I(4514), serial);
+                command = String.Format(StringTable.Get(4514), serial);
             }
             else
             {
-                command = NQ.I(4551);
+                command = StringTable.Get(4551);
             }
 
-            if (this.Z(command))
+            if (this.Send(command))
             {
-                selected = cg(false).bi == YW.I;
+                selected = ReadResponse(false).Status == YW.I;
             }
 
             return selected;
         }
-        private GW SendAndRead(string command, bool readPayload)
+        private AdbResponse SendAndRead(string command, bool readPayload)
         {
-            if (this.Z(command))
+            if (this.Send(command))
             {
-                var response = cg(readPayload);
-                return response;
+                return ReadResponse(readPayload);
             }
 
-            return new GW(YW.Z, NQ.I(4588));
+            return new AdbResponse(YW.Z, StringTable.Get(4588));
         }
-        public bool Z(string command)
+        public bool Send(string command)
         {
             if (cancelled)
             {
@@ -410,27 +411,26 @@ namespace A
             }
 
             var sent = false;
-            this.I(command, true);
+            this.TraceTraffic(command, true);
             // EncodeRequest returns the fallback array when the command can't be encoded.
             var request = EncodeRequest(command);
             try
             {
-                sent = this.Z(request, 0, (int)HQ.I(request));
-                this.LL();
+                sent = this.Write(request, 0, request.Length);
+                this.Flush();
             }
             catch (SocketException)
             {
-                this.I(NQ.I(4653));
+                this.WriteLog(StringTable.Get(4653));
             }
 
             return sent;
         }
-        public GW cg(bool readPayload)
+        public AdbResponse ReadResponse(bool readPayload)
         {
-            var response = ReadResponse(readPayload);
-            return response;
+            return ReadStatusAndPayload(readPayload);
         }
-        public void cn()
+        public void Reset()
         {
             log.Length = 0;
         }
@@ -439,17 +439,17 @@ namespace A
         /// connection. An OKAY status still becomes a failure if the text contains any of the
         /// listed failure markers.
         /// </summary>
-        public bool I(ZW onLine)
+        public bool ReadLines(LineReceivedHandler onLine)
         {
             if (cancelled)
             {
                 return false;
             }
 
-            lastResponse = cg(false);
-            var succeeded = lastResponse.bi == YW.I;
+            lastResponse = ReadResponse(false);
+            var succeeded = lastResponse.Status == YW.I;
             var output = new StringBuilder();
-            var reader = new StreamReader((Stream)stream);
+            var reader = new StreamReader(stream);
             string line;
             while (!this.IsCancelled && (line = reader.ReadLine()) != null)
             {
@@ -460,27 +460,27 @@ namespace A
                     onLine.Invoke(line);
                 }
 
-                this.I(line, false);
+                this.TraceTraffic(line, false);
             }
 
-            lastResponse.I = output.ToString();
+            lastResponse.Text = output.ToString();
             if (succeeded)
             {
-                if (!String.IsNullOrEmpty(lastResponse.I))
+                if (!String.IsNullOrEmpty(lastResponse.Text))
                 {
-                    if (lastResponse.I.IndexOf(NQ.I(2657), StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (lastResponse.Text.IndexOf(StringTable.Get(2657), StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         succeeded = false;
                     }
-                    else if (lastResponse.I.IndexOf(NQ.I(4716), StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (lastResponse.Text.IndexOf(StringTable.Get(4716), StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         succeeded = false;
                     }
-                    else if (lastResponse.I.IndexOf(NQ.I(4729), StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (lastResponse.Text.IndexOf(StringTable.Get(4729), StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         succeeded = false;
                     }
-                    else if (lastResponse.I.IndexOf(NQ.I(4744), StringComparison.OrdinalIgnoreCase) >= 0)
+                    else if (lastResponse.Text.IndexOf(StringTable.Get(4744), StringComparison.OrdinalIgnoreCase) >= 0)
                     {
                         succeeded = false;
                     }
@@ -489,11 +489,11 @@ namespace A
 
             return succeeded;
         }
-        private GW ReadResponse(bool readPayload)
+        private AdbResponse ReadStatusAndPayload(bool readPayload)
         {
-            GW response = default(GW);
+            AdbResponse response = default(AdbResponse);
             SB.I(ref response);
-            response.I = EQ.I;
+            response.Text = EQ.I;
             if (cancelled)
             {
                 return response;
@@ -501,19 +501,19 @@ namespace A
 
             // Every reply starts with a 4-byte status. A status other than OKAY forces a payload
             // read, because the server follows it with a length-prefixed message.
-            var status = ZQ.I(4);
-            if (this.I(status))
+            var status = new byte[4];
+            if (this.FillBuffer(status))
             {
                 if (SEN.I(status, okayResponse))
                 {
-                    response.bi = YW.I;
+                    response.Status = YW.I;
                 }
                 else
                 {
                     string statusText = this.TextEncoding.GetString(status);
-                    this.I(statusText, false);
-                    this.I(String.Format(NQ.I(4773), statusText, serial, endPoint.Port));
-                    response.bi = YW.Z;
+                    this.TraceTraffic(statusText, false);
+                    this.WriteLog(String.Format(StringTable.Get(4773), statusText, serial, endPoint.Port));
+                    response.Status = YW.Z;
                     readPayload = true;
                 }
             }
@@ -522,40 +522,40 @@ namespace A
                 // A short read on the status means the connection failed, so no payload is
                 // attempted.
                 readPayload = false;
-                response.bi = YW.LL;
-                this.I(NQ.I(4864));
+                response.Status = YW.LL;
+                this.WriteLog(StringTable.Get(4864));
             }
 
             if (!cancelled)
             {
                 if (readPayload)
                 {
-                    var lengthBytes = ZQ.I(4);
-                    if (this.I(lengthBytes))
+                    var lengthBytes = new byte[4];
+                    if (this.FillBuffer(lengthBytes))
                     {
                         string lengthText = this.TextEncoding.GetString(lengthBytes);
                         int length;
                         // The payload length is 4 hex digits. For example, "000c" means 12 bytes.
                         // A zero length gives an empty string.
-                        if (int.TryParse(lengthText, NumberStyles.HexNumber, (IFormatProvider)CultureInfo.InvariantCulture, out length))
+                        if (int.TryParse(lengthText, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out length))
                         {
                             if (length > 0)
                             {
-                                var payload = ZQ.I(length);
-                                if (this.I(payload))
+                                var payload = new byte[length];
+                                if (this.FillBuffer(payload))
                                 {
-                                    response.I = this.TextEncoding.GetString(payload);
-                                    this.I(response.I, false);
+                                    response.Text = this.TextEncoding.GetString(payload);
+                                    this.TraceTraffic(response.Text, false);
                                 }
                                 else
                                 {
-                                    response.bi = YW.WL;
-                                    this.I(NQ.I(4917));
+                                    response.Status = YW.WL;
+                                    this.WriteLog(StringTable.Get(4917));
                                 }
                             }
                             else
                             {
-                                response.I = String.Empty;
+                                response.Text = String.Empty;
                             }
                         }
                         else
@@ -563,9 +563,9 @@ namespace A
                             // If the length field isn't hex, it is treated as a second status
                             // word. Matching the expected word gives status code 0, and anything
                             // else gives 1.
-                            this.I(lengthText, false);
+                            this.TraceTraffic(lengthText, false);
                             int statusCode;
-                            if (String.Equals(lengthText, NQ.I(4974), StringComparison.Ordinal))
+                            if (String.Equals(lengthText, StringTable.Get(4974), StringComparison.Ordinal))
                             {
                                 statusCode = 0;
                             }
@@ -574,29 +574,29 @@ namespace A
                                 statusCode = 1;
                             }
 
-                            response.bi = (YW)statusCode;
-                            response.I = lengthText;
+                            response.Status = (YW)statusCode;
+                            response.Text = lengthText;
                         }
                     }
                     else
                     {
-                        response.bi = YW.QL;
-                        this.I(NQ.I(4983));
+                        response.Status = YW.QL;
+                        this.WriteLog(StringTable.Get(4983));
                     }
 
                     // Cancellation during the read overrides whatever status was decoded.
                     if (cancelled)
                     {
-                        response.bi = YW.DL;
+                        response.Status = YW.DL;
                     }
                 }
             }
 
             return response;
         }
-        internal bool I(byte[] buffer)
+        internal bool FillBuffer(byte[] buffer)
         {
-            return XKN.I(stream, buffer, 0, (int)HQ.I(buffer)) == (int)HQ.I(buffer);
+            return XKN.I(stream, buffer, 0, buffer.Length) == buffer.Length;
         }
         private byte[] EncodeRequest(string command)
         {
@@ -606,8 +606,8 @@ namespace A
                 // The prefix counts encoded bytes, not characters. For example, "host:version" is
                 // 12 bytes and gets the prefix "000c".
                 int byteCount = this.TextEncoding.GetByteCount(command);
-                request = ZQ.I(byteCount + 4);
-                var lengthText = byteCount.ToString(NQ.I(5038));
+                request = new byte[byteCount + 4];
+                var lengthText = byteCount.ToString(StringTable.Get(5038));
                 this.TextEncoding.GetBytes(lengthText, 0, lengthText.Length, request, 0);
                 this.TextEncoding.GetBytes(command, 0, command.Length, request, 4);
             }
@@ -618,41 +618,37 @@ namespace A
 
             return request;
         }
-        public void LL()
+        public void Flush()
         {
             stream.Flush();
         }
-        internal int I(byte[] buffer, int offset, int count)
+        internal int Read(byte[] buffer, int offset, int count)
         {
-            int read = stream.Read(buffer, offset, count);
-            return read;
+            return stream.Read(buffer, offset, count);
         }
-        public bool I(object value)
+        public bool WriteStruct(object value)
         {
             return XKN.I(stream, value);
         }
-        public bool Z(byte[] buffer, int offset, int count)
+        public bool Write(byte[] buffer, int offset, int count)
         {
             int written = XKN.Z(stream, buffer, offset, count);
             return written == count;
         }
-        public int co(byte[] buffer, int offset, int count)
+        public int ReadFully(byte[] buffer, int offset, int count)
         {
-            var read = XKN.I(stream, buffer, offset, count);
-            return read;
+            return XKN.I(stream, buffer, offset, count);
         }
-        public bool I<T>(out T value)
+        public bool ReadStruct<T>(out T value)
         {
             value = default(T);
-            var succeeded = XKN.I<T>(stream, ref value);
-            return succeeded;
+            return XKN.I<T>(stream, ref value);
         }
-        public int DL(byte[] buffer, int offset, int count)
+        public int ReadData(byte[] buffer, int offset, int count)
         {
-            int read = XKN.I(stream, buffer, offset, count);
-            return read;
+            return XKN.I(stream, buffer, offset, count);
         }
-        public System.IO.Stream ci()
+        public System.IO.Stream GetStream()
         {
             return stream;
         }
@@ -674,7 +670,7 @@ namespace A
                 serial = value;
             }
         }
-        public GW LastResponse
+        public AdbResponse LastResponse
         {
             get
             {
@@ -692,8 +688,7 @@ namespace A
         {
             get
             {
-                string text = log.ToString();
-                return text;
+                return log.ToString();
             }
         }
         public Encoding TextEncoding
@@ -711,38 +706,38 @@ namespace A
     /// <summary>
     /// A reply's status together with its payload or error text.
     /// </summary>
-    internal struct GW
+    internal struct AdbResponse
     {
-        public string I;
-        public YW bi;
-        public GW(YW status, string text)
+        public string Text;
+        public YW Status;
+        public AdbResponse(YW status, string text)
         {
-            bi = status;
-            this.I = text;
+            Status = status;
+            this.Text = text;
         }
     }
     /// <summary>
     /// Helpers that build a command and run it synchronously before returning it, so the caller
     /// gets a finished command.
     /// </summary>
-    public static class EW
+    public static class AndroidAppHelper
     {
-        public static KW I(string target, string argument, IW mode, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
+        public static AppUninstallTask UnInstallApp(string target, string argument, AndroidAppUninstallOptions mode, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
         {
-            var command = new KW(target, argument, mode, completed, userState);
-            ((YMN)command).PL();
+            var command = new AppUninstallTask(target, argument, mode, completed, userState);
+            ((YMN)command).Run();
             return command;
         }
-        public static FW I(string serial, KDN package, XW location, NW options, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
+        public static AppInstallTask InstallApp(string serial, IStreamSource package, AndroidAppInstallMedia location, AndroidAppInstallOptions options, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
         {
-            var command = new FW(serial, package, location, options, completed, userState);
-            ((YMN)command).PL();
+            var command = new AppInstallTask(serial, package, location, options, completed, userState);
+            ((YMN)command).Run();
             return command;
         }
-        public static CW I(string serial, string apkPath, XW location, NW options, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
+        public static AppMovePlaceTask MoveAppPlace(string serial, string apkPath, AndroidAppInstallMedia location, AndroidAppInstallOptions options, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
         {
-            var command = new CW(serial, apkPath, location, options, completed, userState);
-            ((YMN)command).PL();
+            var command = new AppMovePlaceTask(serial, apkPath, location, options, completed, userState);
+            ((YMN)command).Run();
             return command;
         }
     }

@@ -1,15 +1,16 @@
 using System;
 using System.Diagnostics;
+using AdbHelper;
 using ZALRELIN.Device;
-namespace A
+namespace AdbClient
 {
     /// <summary>
     /// Runs an executable as a hidden child process with no window, optionally aimed at one device
     /// serial.
     /// </summary>
-    public class MW : OJN
+    public class ADBProcessTask : AsyncProcessTask
     {
-        public MW(string serial, string arguments, string executablePath, ZALRELIN.Device.SyncCompletedHandler completed, object userState):base(CreateStartInfo(serial, arguments, executablePath), (PJN)0, completed, userState)
+        public ADBProcessTask(string serial, string arguments, string executablePath, ZALRELIN.Device.SyncCompletedHandler completed, object userState):base(CreateStartInfo(serial, arguments, executablePath), ExecuteWait.Undefined, completed, userState)
         {
         }
         private static ProcessStartInfo CreateStartInfo(string serial, string arguments, string executablePath)
@@ -26,37 +27,37 @@ namespace A
             // targets whatever device the tool chooses by default.
             if (!String.IsNullOrEmpty(serial))
             {
-                return AQ.I(String.Format(NQ.I(3822), serial), arguments);
+                return String.Format(StringTable.Get(3822), serial) + arguments;
             }
 
             return arguments;
         }
-        public static string KW(GJN owner, string arguments, string serial, string executablePath, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
+        public static string Execute(IAsyncTaskExecution owner, string arguments, string serial, string executablePath, ZALRELIN.Device.SyncCompletedHandler completed, object userState)
         {
-            var command = new MW(serial, arguments, executablePath, completed, userState);
+            var command = new ADBProcessTask(serial, arguments, executablePath, completed, userState);
             bool succeeded;
             // With an owner, the command runs as that owner's child so cancellation and progress
             // can flow through it. Without one, it runs by itself.
             if (owner != null)
             {
-                succeeded = owner.NB((XJN)command);
+                succeeded = owner.ExecuteTask(command);
             }
             else
             {
-                succeeded = command.PL(true);
+                succeeded = command.Start(true);
             }
 
             if (succeeded)
             {
-                var output = command.HB(-1);
+                var output = command.WaitResult(-1);
                 if (output != null)
                 {
-                    var text = BB.I((object)output.Result);
+                    var text = output.Result as string;
                     // Error text is appended after the standard output on a new line, so callers
                     // see both in one string. Null means the run failed or produced no result.
                     if (!String.IsNullOrEmpty(output.ErrorText))
                     {
-                        text = JQ.I(text, Environment.NewLine, output.ErrorText);
+                        text = text + Environment.NewLine + output.ErrorText;
                     }
 
                     return text;

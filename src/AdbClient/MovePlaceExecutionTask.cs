@@ -1,20 +1,20 @@
 using System;
 using System.Text;
-using A;
+using AdbHelper;
 using ZALRELIN.Device.Android;
 using ZALRELIN.Device;
-namespace A
+namespace AdbClient
 {
     /// <summary>
     /// Installs an APK already on the device through a package-manager shell command. The command
     /// line depends on the device SDK level, and the result is read from the command's text output.
     /// </summary>
-    internal class SW : JW
+    internal class MovePlaceExecutionTask : ActionBase
     {
         private string apkPath;
-        private XW installLocation;
-        private NW installOptions;
-        public SW(string serial, string path, XW location, NW options, ZALRELIN.Device.SyncCompletedHandler completed, object userState):base(serial, completed, userState)
+        private AndroidAppInstallMedia installLocation;
+        private AndroidAppInstallOptions installOptions;
+        public MovePlaceExecutionTask(string serial, string path, AndroidAppInstallMedia location, AndroidAppInstallOptions options, ZALRELIN.Device.SyncCompletedHandler completed, object userState):base(serial, completed, userState)
         {
             apkPath = path;
             installLocation = location;
@@ -26,14 +26,14 @@ namespace A
         /// again.
         /// </summary>
         private readonly static System.Collections.Generic.Dictionary<string, int> sdkVersions = new System.Collections.Generic.Dictionary<string, int>();
-        protected override bool I(object state)
+        protected override bool OnWork(object state)
         {
             var result = false;
             var allowExtendedFlags = false;
             var allowLocationFlag = false;
             // The SDK level is only queried when an option or location flag might be emitted.
             // Otherwise both flags stay false and no extra device round trip is made.
-            if ((installOptions & NW.LL) == NW.LL || (int)installLocation == 0 || installLocation == XW.DL)
+            if ((installOptions & AndroidAppInstallOptions.AllowDowngrade) == AndroidAppInstallOptions.AllowDowngrade || installLocation == AndroidAppInstallMedia.Auto || installLocation == AndroidAppInstallMedia.Memory)
             {
                 int sdkVersion;
                 var syncRoot = sdkVersions;
@@ -42,15 +42,15 @@ namespace A
                 {
                     // If the query fails or its output is not an integer, sdkVersion stays 0, so
                     // both version checks below come out false.
-                    if (!sdkVersions.TryGetValue(this.LL, out sdkVersion))
+                    if (!sdkVersions.TryGetValue(this.ConnectionId, out sdkVersion))
                     {
-                        var query = new Z(au.Serial, NQ.I(2456), null, QB.I);
-                        if (base.NB((YMN)query))
+                        var query = new Z(Adb.Serial, StringTable.Get(2456), null, null);
+                        if (base.ExecuteTask((YMN)query))
                         {
                             try
                             {
                                 sdkVersion = System.Convert.ToInt32(query.YV);
-                                sdkVersions.Add(this.LL, sdkVersion);
+                                sdkVersions.Add(this.ConnectionId, sdkVersion);
                             }
                             catch
                             {
@@ -77,55 +77,56 @@ namespace A
             var result = false;
             // The device is selected without checking the server version. The socket is always
             // closed in the finally block, whatever the outcome.
-            if (au.I((GJN)this, false, true))
+            if (Adb.Open((IAsyncTaskExecution)this, false, true))
             {
                 try
                 {
-                    base.QB(0.1);
+                    base.IncrementProgress(0.1);
                     var command = new StringBuilder();
-                    command.Append(NQ.I(3587));
-                    if ((installOptions & NW.DL) == NW.DL)
+                    command.Append(StringTable.Get(3587));
+                    if ((installOptions & AndroidAppInstallOptions.Overwrite) == AndroidAppInstallOptions.Overwrite)
                     {
-                        command.Append(NQ.I(3620));
+                        command.Append(StringTable.Get(3620));
                     }
 
-                    if (allowExtendedFlags && (installOptions & NW.LL) == NW.LL)
+                    if (allowExtendedFlags && (installOptions & AndroidAppInstallOptions.AllowDowngrade) == AndroidAppInstallOptions.AllowDowngrade)
                     {
-                        command.Append(NQ.I(3627));
+                        command.Append(StringTable.Get(3627));
                     }
 
-                    // An explicit location of XW.LL always adds its flag regardless of SDK level.
-                    // Any other location gets the alternate flag only on level 8 or higher.
-                    if (installLocation == XW.LL)
+                    // An explicit location of AndroidAppInstallMedia.SD always adds its flag
+                    // regardless of SDK level. Any other location gets the alternate flag only on
+                    // level 8 or higher.
+                    if (installLocation == AndroidAppInstallMedia.SD)
                     {
-                        command.Append(NQ.I(3641));
+                        command.Append(StringTable.Get(3641));
                     }
                     else if (allowLocationFlag)
                     {
-                        command.Append(NQ.I(3634));
+                        command.Append(StringTable.Get(3634));
                     }
 
-                    command.AppendFormat(NQ.I(3648), apkPath);
-                    if (au.Z(command.ToString()))
+                    command.AppendFormat(StringTable.Get(3648), apkPath);
+                    if (Adb.Send(command.ToString()))
                     {
-                        base.QB(0.1);
-                        result = au.I(new ZW(base.BL));
-                        base.QB(0.8);
+                        base.IncrementProgress(0.1);
+                        result = Adb.ReadLines(new LineReceivedHandler(base.WriteOutput));
+                        base.IncrementProgress(0.8);
                         var message = new StringBuilder();
                         // The output is lowercased before matching, so the prefix checks below
                         // compare against lowercase text.
                         var output = ((BMN)this).YV.ToLower();
-                        var separators = RQ.I(1);
+                        var separators = new string[1];
                         separators[0] = Environment.NewLine;
                         var lines = output.Split(separators, StringSplitOptions.RemoveEmptyEntries);
                         string line;
                         var index = 0;
-                        while (index < (int)MQ.I(lines))
+                        while (index < lines.Length)
                         {
                             line = lines[index];
-                            // The first success line returns true at once, leaving TW and the
-                            // message unchanged.
-                            if (line.StartsWith(NQ.I(231), StringComparison.CurrentCultureIgnoreCase))
+                            // The first success line returns true at once, leaving ErrorCode and
+                            // the message unchanged.
+                            if (line.StartsWith(StringTable.Get(231), StringComparison.CurrentCultureIgnoreCase))
                             {
                                 return result = true;
                             }
@@ -133,73 +134,73 @@ namespace A
                             // A failure line has the form prefix[CODE]. Brackets and a trailing CR
                             // are stripped, and underscores become spaces to build the readable
                             // message.
-                            if (line.StartsWith(NQ.I(246)))
+                            if (line.StartsWith(StringTable.Get(246)))
                             {
-                                var remainder = line.Substring(NQ.I(246).Length);
-                                var trimStart = IQ.I(1);
+                                var remainder = line.Substring(StringTable.Get(246).Length);
+                                var trimStart = new char[1];
                                 trimStart[0] = '[';
                                 string trimmed = remainder.TrimStart(trimStart);
-                                var trimEnd = IQ.I(2);
+                                var trimEnd = new char[2];
                                 trimEnd[0] = ']';
                                 trimEnd[1] = '\r';
                                 string errorName = trimmed.TrimEnd(trimEnd);
-                                WL = errorName.Replace('_', ' ');
+                                ErrorText = errorName.Replace('_', ' ');
                                 if (!String.IsNullOrEmpty(errorName))
                                 {
                                     // Known prefixes are stripped in this fixed order, then the
                                     // remaining separator text is removed, so the name can match
                                     // an AndroidAppInstallErrorCode member, ignoring case.
-                                    if (errorName.StartsWith(NQ.I(3661), StringComparison.InvariantCultureIgnoreCase))
+                                    if (errorName.StartsWith(StringTable.Get(3661), StringComparison.InvariantCultureIgnoreCase))
                                     {
-                                        errorName = errorName.Substring(NQ.I(3661).Length);
+                                        errorName = errorName.Substring(StringTable.Get(3661).Length);
                                     }
 
-                                    if (errorName.StartsWith(NQ.I(3704), StringComparison.InvariantCultureIgnoreCase))
+                                    if (errorName.StartsWith(StringTable.Get(3704), StringComparison.InvariantCultureIgnoreCase))
                                     {
-                                        errorName = errorName.Substring(NQ.I(3704).Length);
+                                        errorName = errorName.Substring(StringTable.Get(3704).Length);
                                     }
 
-                                    if (errorName.StartsWith(NQ.I(3735), StringComparison.InvariantCultureIgnoreCase))
+                                    if (errorName.StartsWith(StringTable.Get(3735), StringComparison.InvariantCultureIgnoreCase))
                                     {
-                                        errorName = errorName.Substring(NQ.I(3735).Length);
+                                        errorName = errorName.Substring(StringTable.Get(3735).Length);
                                     }
 
-                                    errorName = errorName.Replace(NQ.I(284), String.Empty);
+                                    errorName = errorName.Replace(StringTable.Get(284), String.Empty);
                                 }
 
                                 try
                                 {
-                                    // If the name matches no enum member, Enum.Parse throws and TW
-                                    // becomes 0 rather than failing the install.
+                                    // If the name matches no enum member, Enum.Parse throws and
+                                    // ErrorCode becomes 0 rather than failing the install.
                                     var errorCode = (AndroidAppInstallErrorCode)System.Enum.Parse(typeof(AndroidAppInstallErrorCode), errorName, true);
-                                    TW = (int)errorCode;
+                                    ErrorCode = (int)errorCode;
                                 }
                                 catch
                                 {
-                                    TW = 0;
+                                    ErrorCode = 0;
                                 }
 
-                                message.Append(base.WL);
+                                message.Append(base.ErrorText);
                                 break;
                             }
-                            else if (line.StartsWith(NQ.I(3752)))
+                            else if (line.StartsWith(StringTable.Get(3752)))
                             {
-                                message.Append(NQ.I(3781));
-                                TW = 8;
+                                message.Append(StringTable.Get(3781));
+                                ErrorCode = 8;
                                 break;
                             }
 
                             index++;
                         }
 
-                        // This replaces the message set inside the loop. If no line matched, WL
-                        // ends up empty.
-                        WL = message.ToString();
+                        // This replaces the message set inside the loop. If no line matched,
+                        // ErrorText ends up empty.
+                        ErrorText = message.ToString();
                     }
                 }
                 finally
                 {
-                    au.I();
+                    Adb.Close();
                 }
             }
 

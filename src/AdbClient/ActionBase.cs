@@ -1,51 +1,51 @@
 using System;
 using System.Net;
 using System.Text;
-using A;
-namespace A
+using AdbHelper;
+namespace AdbClient
 {
     /// <summary>
     /// Base for device shell commands. It owns one bridge socket wrapper and disposes or cancels it
     /// along with the command.
     /// </summary>
-    internal class JW : BMN, AW
+    internal class ActionBase : BMN, AW
     {
-        protected TW au;
-        public JW(string serial, ZALRELIN.Device.SyncCompletedHandler completed, object userState):base(completed, userState)
+        protected AdbSocket Adb;
+        public ActionBase(string serial, ZALRELIN.Device.SyncCompletedHandler completed, object userState):base(completed, userState)
         {
-            au = new TW(serial);
+            Adb = new AdbSocket(serial);
         }
-        public JW(string serial, IPEndPoint endPoint, ZALRELIN.Device.SyncCompletedHandler completed, object userState):base(completed, userState)
+        public ActionBase(string serial, IPEndPoint endPoint, ZALRELIN.Device.SyncCompletedHandler completed, object userState):base(completed, userState)
         {
-            au = new TW(serial, endPoint);
+            Adb = new AdbSocket(serial, endPoint);
         }
-        protected override void Z(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
-                au.Dispose();
+                Adb.Dispose();
             }
 
-            base.Z(disposing);
+            base.Dispose(disposing);
         }
-        public override void DL()
+        public override void Cancel()
         {
             // Cancelling the socket first unblocks any pending read before the base cancellation
             // runs.
-            au.Z();
-            base.DL();
+            Adb.Cancel();
+            base.Cancel();
         }
         /// <summary>
         /// Quotes a value for the device shell. A value without the marker string is wrapped in
         /// single quotes. Otherwise it uses double quotes, escaping $, backslash and backtick,
         /// which stay special inside them. Null or empty is returned as is.
         /// </summary>
-        public static string YV(string value)
+        public static string QuoteShellArgument(string value)
         {
             if (!String.IsNullOrEmpty(value))
             {
                 var quoted = new StringBuilder(value.Length + 10);
-                if (!value.Contains(NQ.I(3837)))
+                if (!value.Contains(StringTable.Get(3837)))
                 {
                     quoted.Append('\'');
                     quoted.Append(value);
@@ -83,30 +83,30 @@ namespace A
 
             return value;
         }
-        public string LL
+        public string ConnectionId
         {
             get
             {
-                return au.Serial;
+                return Adb.Serial;
             }
             set
             {
-                au.Serial = value;
+                Adb.Serial = value;
             }
         }
-        public override string WL
+        public override string ErrorText
         {
             get
             {
                 // Combines the command message with the socket log. Either one alone is returned
                 // as is, and the log is returned even when empty.
-                var message = base.WL;
-                var log = au.Log;
+                var message = base.ErrorText;
+                var log = Adb.Log;
                 if (!String.IsNullOrEmpty(message))
                 {
                     if (!String.IsNullOrEmpty(log))
                     {
-                        return JQ.I(message, Environment.NewLine, log);
+                        return message + Environment.NewLine + log;
                     }
                 }
 
@@ -119,10 +119,10 @@ namespace A
             }
             set
             {
-                base.WL = value;
+                base.ErrorText = value;
             }
         }
-        public override object QL
+        public override object Result
         {
             get
             {
@@ -134,11 +134,11 @@ namespace A
                     return error;
                 }
 
-                var result = base.QL;
-                var log = au.Log;
+                var result = base.Result;
+                var log = Adb.Log;
                 if (!String.IsNullOrEmpty(log))
                 {
-                    result = OB.I(result, Environment.NewLine, log);
+                    result = result + Environment.NewLine + log;
                 }
 
                 return result;
