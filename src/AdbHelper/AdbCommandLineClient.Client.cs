@@ -38,7 +38,7 @@ namespace AdbHelper
         {
             RunnableTask p = RunAsync(arguments, serial, callback, data);
 
-            bool s = p.Run();
+            p.Run();
 
             return p;
         }
@@ -201,7 +201,7 @@ namespace AdbHelper
         /// Returns the lowercased state column for the serial, matched case-insensitively against
         /// the first column.
         /// </summary>
-        public static string GetProp(WaitableTask root, string serial)
+        public static string GetStateText(WaitableTask root, string serial)
         {
             string output;
 
@@ -240,7 +240,7 @@ namespace AdbHelper
 
         public static UserState GetState(WaitableTask root, string serial)
         {
-            string userState = GetProp(root, serial);
+            string userState = GetStateText(root, serial);
 
             return userStateFromString(userState);
         }
@@ -327,9 +327,9 @@ namespace AdbHelper
             output = string.Empty;
 
             ETaskCommandLineAdbRootOrShell adbTask = new ETaskCommandLineAdbRootOrShell(serial, command, null, AdbTaskCallback.Task);
-            bool s = adbTask.Execute();
+            bool ok = adbTask.Execute();
 
-            if (s)
+            if (ok)
             {
                 try
                 {
@@ -410,20 +410,20 @@ namespace AdbHelper
 
             bool result = Run(root, command, serial, timeout, out dest);
 
-            string e = dest.ToLower();
+            string lowered = dest.ToLower();
             if (!result)
             {
                 // Retries once, only when the first attempt reported "no such file".
-                if (e.Contains(@"no such file"))
+                if (lowered.Contains(@"no such file"))
                 {
                     result = Run(root, command, serial, timeout, out dest);
                 }
             }
 
-            e = dest.ToLower();
+            lowered = dest.ToLower();
             // These checks run even when the pull succeeded, and they see the output of the last
             // attempt. Permission and mapping errors are tested before "offline".
-            if (e != null)
+            if (lowered != null)
             {
                 if (dest.Contains(AdbCommandLineClient.ErrorPermissionDeniedAlt))
                 {
@@ -604,12 +604,12 @@ namespace AdbHelper
         }
 
         /// <summary>
-        /// Scans s up to but not including e, and throws when no port in that range is free. Each
+        /// Scans start up to but not including end, and throws when no port in that range is free. Each
         /// probe takes a fresh snapshot of system ports.
         /// </summary>
-        private static int FindFreePort(int s, int e)
+        private static int FindFreePort(int start, int end)
         {
-            for (int port = s; port < e; port++)
+            for (int port = start; port < end; port++)
             {
                 if (IsFreePort(port))
                 {
@@ -655,7 +655,7 @@ namespace AdbHelper
         /// </summary>
         private static bool IsFreePort(int port)
         {
-            bool foundNet = true;
+            bool free = true;
 
             var netListeners = AdbCommandLineClient.FindPorts();
 
@@ -663,12 +663,12 @@ namespace AdbHelper
             {
                 if (listener == port)
                 {
-                    foundNet = false;
+                    free = false;
                     break;
                 }
             }
 
-            return foundNet;
+            return free;
         }
 
         /// <summary>
@@ -677,7 +677,7 @@ namespace AdbHelper
         /// <param name="port">specified port.</param>
         /// <param name="serial">device serial.</param>
         /// <returns>Return TRUE if successfully created port forwarding.</returns>
-        public static bool FindFreePort(WaitableTask root, ref int port, int delay, string serial)
+        public static bool FindFreePort(WaitableTask root, ref int port, int remotePort, string serial)
         {
             bool result = false;
 
@@ -694,8 +694,7 @@ namespace AdbHelper
                 {
                     output = output.ToLower();
 
-                    // Rows are lowercased, so the prefix below is lowered too. delay is used as the
-                    // device-side port.
+                    // Rows are lowercased, so the prefix below is lowered too.
                     string[] rows = output.Split(new[] { "\n", "\r" }, StringSplitOptions.RemoveEmptyEntries);
 
                     foreach (string row in rows)
@@ -709,9 +708,9 @@ namespace AdbHelper
                             }
                         }
 
-                        if (row.StartsWith(string.Format(System.Globalization.NumberFormatInfo.InvariantInfo, @"{0} tcp:{1} tcp:{2}", serial, port, delay).ToLower()))
+                        if (row.StartsWith(string.Format(System.Globalization.NumberFormatInfo.InvariantInfo, @"{0} tcp:{1} tcp:{2}", serial, port, remotePort).ToLower()))
                         {
-                            if (ForwardPort(root, port, delay, serial))
+                            if (ForwardPort(root, port, remotePort, serial))
                             {
                                 return true;
                             }
@@ -753,7 +752,7 @@ namespace AdbHelper
 
                     if (nextPort != 0)
                     {
-                        result = ForwardPort(root, nextPort, delay, serial);
+                        result = ForwardPort(root, nextPort, remotePort, serial);
 
                         if (result)
                         {
@@ -777,7 +776,7 @@ namespace AdbHelper
                         // remains.
                         nextPort = FindFreePort(nextPort, 65535);
 
-                        result = ForwardPort(root, nextPort, delay, serial);
+                        result = ForwardPort(root, nextPort, remotePort, serial);
 
                         if (result)
                         {
@@ -811,26 +810,26 @@ namespace AdbHelper
         /// </summary>
         public static bool ForwardPort(WaitableTask root, int portSrc, int portDst, string serial)
         {
-            string unlock = string.Format(AdbCommandLineClient.FORWARD, portSrc, portDst);
+            string command = string.Format(AdbCommandLineClient.FORWARD, portSrc, portDst);
             string res;
 
-            bool result = Run(root, unlock, serial, out res);
+            bool result = Run(root, command, serial, out res);
 
-            string dst = res.ToLower();
+            string lowered = res.ToLower();
 
-            System.Diagnostics.Trace.WriteLine("ForwardPort " + portDst + " result = " + dst);
+            System.Diagnostics.Trace.WriteLine("ForwardPort " + portDst + " result = " + lowered);
 
             if (!result)
             {
-                if (dst != null)
+                if (lowered != null)
                 {
-                    if (dst.ToLower().Contains("device offline"))
+                    if (lowered.Contains("device offline"))
                     {
                         throw new DeviceOfflineException();
                     }
                 }
 
-                if (dst == null || dst.ToLower().Contains(@"device not found") && !dst.ToLower().Contains(@"offline"))
+                if (lowered == null || lowered.Contains(@"device not found") && !lowered.Contains(@"offline"))
                 {
                     return false;
                 }
@@ -849,22 +848,22 @@ namespace AdbHelper
 
             string result;
 
-            bool s = Run(root, cmd, serial, out result);
+            bool ok = Run(root, cmd, serial, out result);
 
             System.Diagnostics.Trace.WriteLine(string.Format(@"RemoveForward {0} result = {1}", port, result));
 
-            if (!s)
+            if (!ok)
             {
                 result = result.ToLower();
 
                 if (result != null)
                 {
-                    if (result.ToLower().Contains(@"device offline"))
+                    if (result.Contains(@"device offline"))
                     {
                         throw new DeviceOfflineException();
                     }
                 }
-                if (result == null || result.ToLower().Contains(@"device not found"))
+                if (result == null || result.Contains(@"device not found"))
                 {
                     return false;
                 }
@@ -885,7 +884,7 @@ namespace AdbHelper
         /// </summary>
         public static void KillServerNoWindow(WaitableTask root)
         {
-            bool r = KillServer(root);
+            KillServer(root);
 
             ForceKillServer();
         }

@@ -27,7 +27,7 @@ namespace AdbHelper
 
         protected override bool Run(object data)
         {
-            bool s = false;
+            bool flashed = false;
 
             Guid guid = Guid.NewGuid();
             // One name is used for every round, built from 32 hex digits (GUID format "N")
@@ -36,17 +36,17 @@ namespace AdbHelper
 
             bool first = true;
             string path = string.Empty;
-            int r = 0;
+            int round = 0;
 
             // A round ends early on cancellation or success. A confirmed wait prompt does not use
             // up a round.
-            while (CancellationPending == false && (s == false && r < 3))
+            while (CancellationPending == false && (flashed == false && round < 3))
             {
                 AdbLsTask task = new AdbLsTask(_serial, Defaults.InternalStorage, null, AdbTaskCallback.Task);
 
                 // Internal storage is tried only in the first round and needs room for at least
                 // twice the package. For example, a package of 300 needs 300 * 2 = 600.
-                if (r == 0 && RunAndWait(task, 0d) && (task.Size >= _package.Size * 2L))
+                if (round == 0 && RunAndWait(task, 0d) && (task.Size >= _package.Size * 2L))
                 {
                     path = DOWNLOAD_PATH;
                 }
@@ -86,20 +86,20 @@ namespace AdbHelper
                     if (RunAndWait(push, Resources.PushTitle, StepKind.Normal, 0.9))
                     {
                         FastbootCommandTask command = new FastbootCommandTask(_serial, dest, _mode, _state, null, AdbTaskCallback.Task);
-                        s = RunAndWait(command, Resources.FlashTitle, StepKind.Normal, 0.1);
+                        flashed = RunAndWait(command, Resources.FlashTitle, StepKind.Normal, 0.1);
 
                         // The temporary file is removed whether or not the flash succeeded. A
                         // failed removal is only traced.
                         AdbRmTask rmtask = new AdbRmTask(_serial, dest, null, AdbTaskCallback.Task);
 
-                        bool b = RunAndWait(rmtask);
+                        bool removed = RunAndWait(rmtask);
 
-                        if (!b)
+                        if (!removed)
                         {
                             OutputScreen.Trace(string.Format("Remove file error. {0}", rmtask.ResultText), MessageType.Error);
                         }
 
-                        if (!s)
+                        if (!flashed)
                         {
                             OutputScreen.Trace(string.Format("Fastboot command error. {0}", command.ResultText), MessageType.Error);
 
@@ -117,18 +117,18 @@ namespace AdbHelper
                                 if (RunAndWait(push, Resources.PushTitle, StepKind.Normal, 0.9))
                                 {
                                     command = new FastbootCommandTask(_serial, dest, _mode, _state, null, AdbTaskCallback.Task);
-                                    s = RunAndWait(command, Resources.FlashTitle, StepKind.Normal, 0.1);
+                                    flashed = RunAndWait(command, Resources.FlashTitle, StepKind.Normal, 0.1);
                                 }
 
-                                if (!s)
+                                if (!flashed)
                                 {
                                     OutputScreen.Trace(string.Format("Fastboot command retry error. {0}", command.ResultText), MessageType.Error);
                                 }
 
                                 rmtask = new AdbRmTask(_serial, dest, null, AdbTaskCallback.Task);
-                                b = RunAndWait(rmtask);
+                                removed = RunAndWait(rmtask);
 
-                                if (!b)
+                                if (!removed)
                                 {
                                     OutputScreen.Trace(string.Format("Remove file error. {0}", rmtask.ResultText), MessageType.Error);
                                 }
@@ -137,18 +137,18 @@ namespace AdbHelper
                     }
                 }
 
-                if (first && s == false)
+                if (first && flashed == false)
                 {
                     // On the first failure with StateCode 8, runs FolderCommand on the path and
                     // starts a new round without prompting. This happens only once.
                     if (StateCode == 8)
                     {
-                        r++;
+                        round++;
                         first = false;
 
                         TaskCommandLine task1 = new TaskCommandLine(_serial, string.Format(Resources.FolderCommand, path), null, AdbTaskCallback.Task);
 
-                        bool b = RunAndWait(task1);
+                        RunAndWait(task1);
 
                         continue;
                     }
@@ -163,7 +163,7 @@ namespace AdbHelper
 
                     if (!message.Confirmed)
                     {
-                        r++;
+                        round++;
                         if (!CancellationPending)
                         {
                             ProcessSleep(3000);
@@ -177,7 +177,7 @@ namespace AdbHelper
                 }
             }
 
-            return s;
+            return flashed;
         }
 
         /// <summary>
