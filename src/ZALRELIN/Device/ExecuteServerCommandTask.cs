@@ -275,7 +275,7 @@ namespace ZALRELIN.Device
         /// Nothing runs when parsing already handled the command, or when the task was canceled or
         /// completed in the meantime. Kind None runs nothing and returns false.
         /// </summary>
-        protected override bool OnExecute(object arg1)
+        protected override bool OnExecute(object state)
         {
             bool result = false;
             string adbCommand;
